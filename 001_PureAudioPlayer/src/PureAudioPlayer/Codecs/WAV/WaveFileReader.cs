@@ -1,0 +1,23 @@
+using NAudio.Wave;
+
+namespace PureAudioPlayer
+{
+    /// <summary>
+    /// Reader для WAV/WAVE/RIFF
+    /// </summary>
+    // ReSharper disable once InconsistentNaming
+    internal sealed class WaveFileReader : NAudio.Wave.WaveFileReader, IBytesPerSecond
+    {
+        /// <inheritdoc />
+        public WaveFileReader(string filename) : base(new CachedFileStream(filename))
+        {
+        }
+
+        /// <inheritdoc cref="IBytesPerSecond.SetBytesPerSecond" />
+        public void SetBytesPerSecond(int bytesPerSecond)
+        {
+            if (waveStream is IBytesPerSecond)
+                (waveStream as IBytesPerSecond)?.SetBytesPerSecond(bytesPerSecond);
+        }
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace PureAudioPlayer
+{
+    public sealed class M3UFileReader
+    {
+        private readonly string[] _files;
+        private readonly string _title;
+
+        public string[] Files
+        {
+            get { return _files; }
+        }
+
+        public string Title
+        {
+            get { return _title; }
+        }
+
+        public M3UFileReader(string filename)
+        {
+            var lst = new List<string>(100);
+            var c = new[] { '"', ' ' };
+
+            var trimLineChars = new[] { ' ', '\t', '\r', '\n' };
+            var lines = File.ReadAllLines(filename)
+                .Select(p => p.Trim(trimLineChars))
+                .ToArray();
+
+            var fi = new FileInfo(filename);
+            _title = fi.Name;
+            var dirName = fi.Directory.FullName;
+
+            foreach (var line in lines)
+            {
+                if (string.IsNullOrWhiteSpace(line)) continue;
+
+                if (line[0] == '#')
+                {
+                    if (line.StartsWith("#PLAYLIST:", StringComparison.OrdinalIgnoreCase))
+                    {
+                        _title = line.Substring(10).Trim(c);
+                    }
+
+                    continue;
+                }
+
+                Uri uriResult;
+                if (Uri.TryCreate(line, UriKind.RelativeOrAbsolute, out uriResult))
+                {
+                    lst.Add(uriResult.IsAbsoluteUri ? line : Path.Combine(dirName, line));
+                }
+            }
+
+            _files = lst.ToArray();
+        }
+
+        private static string[] Extensions = new[] { ".m3u", ".m3u8" };
+
+        public static bool Is(string filename)
+        {
+            return Extensions.Any(t => filename.EndsWith(t, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+}

@@ -33,9 +33,9 @@ namespace PureAudioPlayer.Base
             }
         }
 
-        public override Boolean HasData
+        public override Boolean HasData(Int32 count)
         {
-            get { return base.HasData || HasOverflow; }
+            return base.HasData(count) || HasOverflow;
         }
 
         protected Boolean HasOverflow

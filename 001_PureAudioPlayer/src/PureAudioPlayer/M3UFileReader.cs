@@ -30,7 +30,7 @@ namespace PureAudioPlayer
                 .Select(p => p.Trim(trimLineChars))
                 .ToArray();
 
-            var fi = new FileInfo(filename);
+            var fi = new System.IO.FileInfo(filename);
             _title = fi.Name;
             var dirName = fi.Directory.FullName;
 

@@ -49,7 +49,7 @@ namespace PureAudioPlayer.Console
                 var reader = new M3UFileReader(ret.Directory);
                 ret.Files = reader.Files.ToList();
                 ret.Title = reader.Title;
-                ret.Directory = new FileInfo(ret.Directory).Directory.FullName;
+                ret.Directory = new System.IO.FileInfo(ret.Directory).Directory.FullName;
             }
             else
             {

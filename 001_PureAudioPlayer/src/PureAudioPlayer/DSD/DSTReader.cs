@@ -2,7 +2,7 @@ using System;
 using PureAudioPlayer.Base;
 
 namespace PureAudioPlayer.Dsd {
-    internal sealed class DstReader {
+    internal sealed class DstDecoder {
         private readonly int _channels;
         private readonly int _maxFrameLength;
         private readonly int _maxFilterTableLength;
@@ -52,7 +52,7 @@ namespace PureAudioPlayer.Dsd {
             private set { _pSeg = value; }
         }
 
-        public DstReader(int channels, int sampleRate44) {
+        public DstDecoder(int channels, int sampleRate44) {
             _is64 = IntPtr.Size == 8;
 
             _channels = channels;
@@ -103,7 +103,7 @@ namespace PureAudioPlayer.Dsd {
             };
         }
 
-        public byte[] Unpack(byte[] bytes) {
+        public byte[] Decode(byte[] bytes) {
             _reader = new BitReader(bytes);
 
             Dst = _reader.ReadBool();

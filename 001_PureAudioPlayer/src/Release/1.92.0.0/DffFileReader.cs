@@ -169,7 +169,7 @@ namespace PureAudioPlayer.Dsd
 				throw new Exception("SampleRate or ChannelCount is unknown!");
 				
 			int bitsInSample = 1;
-			_waveFormat = WaveFormat.CreateCustomFormat((WaveFormatEncoding)WaveFormatEncoding.Dsd, sampleRate.Value, channelsCount.Value, sampleRate.Value * channelsCount.Value * bitsInSample / 8, channelsCount.Value * bitsInSample, bitsInSample);
+			_waveFormat = WaveFormat.CreateCustomFormat((WaveFormatEncoding)WaveFormatEncoding.DSD, sampleRate.Value, channelsCount.Value, sampleRate.Value * channelsCount.Value * bitsInSample / 8, channelsCount.Value * bitsInSample, bitsInSample);
 
 			_stream.Position = _dataStartPosition;
 		}

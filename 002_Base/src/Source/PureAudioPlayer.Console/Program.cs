@@ -107,7 +107,7 @@ namespace PureAudioPlayer.Console
             if (args == null || args.Length == 0 || args.Length > 2)
             {
                 WriteLine($"File or path doesn't specified. Press any key to continue.", Colors.Error);
-                WriteLine($"run:> {new FileInfo(Association.FileName).Name} [shuffle] \"file or path\"", Colors.Lowlight);
+                WriteLine($"run:> {new System.IO.FileInfo(Association.FileName).Name} [shuffle] \"file or path\"", Colors.Lowlight);
                 System.Console.ReadKey(true);
                 return -1;
             }
@@ -314,7 +314,7 @@ namespace PureAudioPlayer.Console
                         var filepath = files[filesIndex];
                         var filename = filepath.TrimStart(_workingDirectory.Select(p => p + "\\"));
 
-                        var fi = new FileInfo(filepath);
+                        var fi = new System.IO.FileInfo(filepath);
                         if (!fi.Exists)
                         {
                             WriteLine($"File '{filename}' doesn't exist.", Colors.Error);
@@ -362,7 +362,7 @@ namespace PureAudioPlayer.Console
                                             WriteLine();
                                             filesIndex++;
                                             filename = to.FileName.TrimStart(_workingDirectory.Select(p => p + "\\"));
-                                            filesize = (new FileInfo(to.FileName).Length / 1024 + 512) / 1024;
+                                            filesize = (new System.IO.FileInfo(to.FileName).Length / 1024 + 512) / 1024;
                                             WriteSourceFormat(to, out time, filesize, filesIndex + 1, files.Count, filename);
                                             WriteOutputFormat(player, to);
                                             _writeWait = false;

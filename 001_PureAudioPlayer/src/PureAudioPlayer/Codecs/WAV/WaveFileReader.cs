@@ -9,8 +9,15 @@ namespace PureAudioPlayer
     internal sealed class WaveFileReader : NAudio.Wave.WaveFileReader, IBytesPerSecond
     {
         /// <inheritdoc />
-        public WaveFileReader(string filename) : base(new CachedFileStream(filename))
+        public WaveFileReader(string filename) : this(new CachedFileStream(filename))
         {
+        }
+
+        private readonly CachedFileStream waveStream;
+
+        private WaveFileReader(CachedFileStream stream) : base(stream)
+        {
+            waveStream = stream;
         }
 
         /// <inheritdoc cref="IBytesPerSecond.SetBytesPerSecond" />

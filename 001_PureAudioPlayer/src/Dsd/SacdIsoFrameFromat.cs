@@ -1,0 +1,9 @@
+namespace PureAudioPlayer.Dsd
+{
+    public enum SacdIsoFrameFromat
+    {
+        Dst = 0,
+        Dsd_3in14 = 2,
+        Dsd_3in16 = 3
+    }
+}

@@ -19,7 +19,7 @@ namespace PureAudioPlayer
         public static bool IsSingle(string name)
         {
             bool createdMutex;
-            Mutex = new Mutex(true, name, out createdMutex);
+            Mutex = new Mutex(true, @"Global\" + name, out createdMutex);
 
             return createdMutex;
         }

@@ -130,7 +130,7 @@ namespace PureAudioPlayer
 
                                                                 if(i == numberPackets - 1)
                                                                 {
-                                                                        p.Frames = (uint)remainder;
+                                                                        p.Frames = descFramesPerPacket - (uint)remainder;
                                                                 }
 
                                                                 _packets[i] = p;
@@ -230,7 +230,7 @@ namespace PureAudioPlayer
 
                                         value /= _waveFormat.BlockAlign;
 
-                                        for(var i = _packet;  forward ? i < _packets.Length : i >= 0;  i += forward ? 1 : -1)
+                                        for(var i = forward ? _packet : Math.Min(_packet, _packets.Length - 1);  forward ? i < _packets.Length : i >= 0;  i += forward ? 1 : -1)
                                         {
                                                 var position = _packets[i];
                                                 if(forward && position.FramesOffset < value)

@@ -464,7 +464,7 @@ namespace PureAudioPlayer
             while (reader.BaseStream.Position < length)
             {
                 var l = (int)reader.ReadUInt32R() - 8;
-                var type = Encoding.UTF8.GetString(reader.ReadBytes(4));
+                var type = Encoding.Latin1.GetString(reader.ReadBytes(4));
                 switch (type)
                 {
                     case "hdlr":
@@ -489,7 +489,7 @@ namespace PureAudioPlayer
                                     }
                                     break;
                                 case "disk":
-                                    if (buf.Length == 6)
+                                    if (buf.Length >= 6)
                                     {
                                         if (buf[3] > 0) info.DiskNumber = buf[3];
                                         if (buf[5] > 0) info.DiskCount = buf[5];

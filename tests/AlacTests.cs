@@ -67,7 +67,8 @@ namespace PureAudioPlayer.Tests
             var pcm = Tool.Signal(44100, channels, bits, frames);
             var file = Encode(pcm, channels, bits, ext, Alac(bits));
             var reader = ext == "caf" ? (WaveStream)new CafFileReader(file) : new M4AFileReader(file);
-            Assert.Equal(bits, ext == "caf" ? ((CafFileReader)reader).SourceWaveFormat.BitsPerSample : ((M4AFileReader)reader).SourceWaveFormat.BitsPerSample);
+            var source = reader is CafFileReader caf ? caf.SourceWaveFormat : ((M4AFileReader)reader).SourceWaveFormat;
+            Assert.Equal(bits, source.BitsPerSample);
             AssertReads(pcm, reader);
         }
 

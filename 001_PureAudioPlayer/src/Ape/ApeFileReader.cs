@@ -129,7 +129,7 @@ namespace PureAudioPlayer
 			var frame = new byte[((last ? _dataEnd : _seekTable[_frame + 1]) - start + reminder + 11) & ~3];
 
 			_stream.Position = start - reminder;
-			_stream.Read(frame, 0, frame.Length);
+			_stream.ReadAtLeast(frame, frame.Length, false);
 
 			_decoder.Assign(frame, last ? _finalFrameBlocks : _blocksPerFrame, reminder);
 			_frame++;

@@ -1,4 +1,5 @@
 using System;
+using System.Numerics;
 using System.Runtime.InteropServices;
 
 namespace PureAudioPlayer.Ape
@@ -14,15 +15,26 @@ namespace PureAudioPlayer.Ape
 		/// <returns>Dot product.</returns>
 		protected int CalculateDotProductInt()
 		{
-			var input = (short*)_rbInput.Current - _order;
-			var m = MemoryMarshal.Cast<TData, short>(_paryM.AsSpan());
-			var result = 0;
-			for (var i = 0; i < _order; i++)
+			fixed (short* m = MemoryMarshal.Cast<TData, short>(_paryM.AsSpan()))
 			{
-				result += input[i] * m[i];
-			}
+				var input = (short*)_rbInput.Current - _order;
+				var sum = Vector<int>.Zero;
+				var i = 0;
+				for (; i <= _order - Vector<short>.Count; i += Vector<short>.Count)
+				{
+					Vector.Widen(Vector.Load(input + i), out var input1, out var input2);
+					Vector.Widen(Vector.Load(m + i), out var m1, out var m2);
+					sum += (input1 * m1) + (input2 * m2);
+				}
 
-			return result;
+				var result = Vector.Sum(sum);
+				for (; i < _order; i++)
+				{
+					result += input[i] * m[i];
+				}
+
+				return result;
+			}
 		}
 
 		/// <summary>
@@ -48,12 +60,20 @@ namespace PureAudioPlayer.Ape
 		/// <param name="input">Input.</param>
 		protected void AdaptInt(int input)
 		{
-			var delta = (short*)_rbDeltaM.Current - _order;
-			var m = MemoryMarshal.Cast<TData, short>(_paryM.AsSpan());
-			var sign = Math.Sign(input);
-			for (var i = 0; i < _order; i++)
+			fixed (short* m = MemoryMarshal.Cast<TData, short>(_paryM.AsSpan()))
 			{
-				m[i] -= (short)(delta[i] * sign);
+				var delta = (short*)_rbDeltaM.Current - _order;
+				var sign = (short)Math.Sign(input);
+				var i = 0;
+				for (; i <= _order - Vector<short>.Count; i += Vector<short>.Count)
+				{
+					Vector.Store(Vector.Load(m + i) - (Vector.Load(delta + i) * sign), m + i);
+				}
+
+				for (; i < _order; i++)
+				{
+					m[i] -= (short)(delta[i] * sign);
+				}
 			}
 		}
 

@@ -73,7 +73,7 @@ namespace PureAudioPlayer
 			}
 			else
 			{
-				_waveFormat = WaveFormat.CreateCustomFormat(WaveFormatEncoding.Pcm, sampleRate, _channelCount,
+				_waveFormat = WaveFormat.CreateCustomFormat(WavPackUtils.WavpackGetIsFloat(_wpc) ? WaveFormatEncoding.IeeeFloat : WaveFormatEncoding.Pcm, sampleRate, _channelCount,
 														    sampleRate * _channelCount * _byteps,
 														    _channelCount * _byteps, _byteps * 8);
 			}

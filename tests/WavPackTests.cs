@@ -54,12 +54,11 @@ namespace PureAudioPlayer.Tests
             }
         }
 
-        // modes, depths, hybrid lossy (against wvunpack's values), float, more channels (the first two)
+        // decorrelation terms (-f: 17, 18; -hhx3: the rest), hybrid lossy (against wvunpack's values), depths, float,
+        // more channels (the first two, of a stereo block or of two mono blocks)
         [Theory]
         [InlineData(2, 16, false, "-f")]
-        [InlineData(2, 16, false, "-h")]
-        [InlineData(2, 16, false, "-hh")]
-        [InlineData(2, 16, false, "-x6")]
+        [InlineData(2, 16, false, "-hhx3")]
         [InlineData(2, 16, false, "-b3")]
         [InlineData(1, 8, false, "-hh")]
         [InlineData(1, 16, false, "-b3")]
@@ -69,7 +68,7 @@ namespace PureAudioPlayer.Tests
         [InlineData(2, 32, true, "-x")]
         [InlineData(2, 32, true, "-b4")]
         [InlineData(4, 16, false, "-h")]
-        [InlineData(3, 24, false, "-b3")]
+        [InlineData(3, 16, false, "--channel-order=FC,LFE,BC")]
         public void Modes(int channels, int bits, bool isFloat, string mode)
         {
             var (wv, pcm) = Encode(Tool.TempDir(), channels, bits, isFloat, mode);
@@ -86,20 +85,24 @@ namespace PureAudioPlayer.Tests
         // DSD from a DFF file the test writes: fast and high modes, stereo and mono
         [Theory]
         [InlineData(2, "-f")]
+        [InlineData(1, "-f")]
         [InlineData(2, "-h")]
         [InlineData(1, "-h")]
         public void Dsd(int channels, string mode)
         {
             var dir = Tool.TempDir();
             var dsd = new byte[30000 * channels];
-            double error = 0;
-            for (int i = 0; i < dsd.Length * 8; i++) // a sigma-delta modulated sine
+            var state = new double[channels, 4]; // a second-order sigma-delta modulator: f1, f2, e1, e2
+            for (int i = 0; i < dsd.Length * 8; i++)
             {
-                var c = i / 8 % channels;
-                var x = 0.5 * Math.Sin(2 * Math.PI * (1000 + 500 * c) * (i / 8 / channels * 8 + i % 8) / 2822400.0);
-                var bit = error + x >= 0;
-                error += x - (bit ? 1 : -1);
-                dsd[i / 8] |= (byte)(bit ? 0x80 >> (i % 8) : 0);
+                int c = i / 8 % channels, n = i / 8 / channels * 8 + i % 8;
+                double x = 0.18 * Math.Sin(2 * Math.PI * (220 + 110 * c) * n / 2822400) + 0.075 * Math.Sin(2 * Math.PI * 3150 * n / 2822400 + c);
+                double f = state[c, 0] - 0.25 * state[c, 1] - state[c, 2] + 0.75 * state[c, 3], v = x + f, y = v >= 0 ? 1 : -1;
+                state[c, 1] = state[c, 0];
+                state[c, 0] = f;
+                state[c, 3] = state[c, 2];
+                state[c, 2] = y - v;
+                dsd[i / 8] |= (byte)(y > 0 ? 0x80 >> (i % 8) : 0);
             }
             byte[] Chunk(string id, byte[] body) => Encoding.ASCII.GetBytes(id).Concat(BitConverter.GetBytes((long)body.Length).Reverse()).Concat(body).ToArray();
             var ids = channels == 2 ? "SLFTSRGT" : "C   ";

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Numerics;
 
 namespace WavPack
@@ -554,44 +555,51 @@ namespace WavPack
 			}
 		}
 
+		private uint rc_low, rc_high = uint.MaxValue, rc_value;
+
+		private void rc_start()
+		{
+			for(int i = 0; i < 4; i++)
+				rc_value = (rc_value << 8) | data[dsd_pos++];
+		}
+
+		private void rc_renormalize()
+		{
+			while(((rc_high ^ rc_low) & 0xff000000) == 0 && dsd_pos < dsd_end)
+			{
+				rc_value = (rc_value << 8) | data[dsd_pos++];
+				rc_high = (rc_high << 8) | 0xff;
+				rc_low <<= 8;
+			}
+		}
+
 		// DSD: raw bytes (mode 0), or range coded by byte with a history of the last byte (fast, 1) or by bit with filters (high, 3)
 		private void unpack_dsd(int[] buf, int total)
 		{
 			byte[] b = data;
-			int p = dsd_pos;
 			if(dsd_mode == 0)
 			{
 				for(int i = 0; i < total; i++)
-					buf[i] = b[p + i];
+					buf[i] = b[dsd_pos + i];
 				return;
-			}
-			uint low = 0, high = uint.MaxValue, value = 0;
-			void renormalize()
-			{
-				while(((high ^ low) & 0xff000000) == 0 && p < dsd_end)
-				{
-					value = (value << 8) | b[p++];
-					high = (high << 8) | 0xff;
-					low <<= 8;
-				}
 			}
 			if(dsd_mode == 1)
 			{
-				int bins = 1 << b[p++], max_probability = b[p++], k = 0;
+				int bins = 1 << b[dsd_pos++], max_probability = b[dsd_pos++], k = 0;
 				var probabilities = new byte[bins * 256];
 				if(max_probability < 0xff)
 				{
-					for(int code; k < probabilities.Length && (code = b[p++]) != 0; )
+					for(int code; k < probabilities.Length && (code = b[dsd_pos++]) != 0; )
 						if(code > max_probability)
 							k += code - max_probability;
 						else
 							probabilities[k++] = (byte)code;
-					p++;
+					dsd_pos++;
 				}
 				else
 				{
-					Array.Copy(b, p, probabilities, 0, probabilities.Length);
-					p += probabilities.Length;
+					Array.Copy(b, dsd_pos, probabilities, 0, probabilities.Length);
+					dsd_pos += probabilities.Length;
 				}
 				var summed = new uint[bins * 256];
 				var lookup = new List<byte>[bins];
@@ -601,27 +609,25 @@ namespace WavPack
 					for(int i = 0, sum = 0; i < 256; i++)
 					{
 						summed[h * 256 + i] = (uint)(sum += probabilities[h * 256 + i]);
-						lookup[h].AddRange(System.Linq.Enumerable.Repeat((byte)i, probabilities[h * 256 + i]));
+						lookup[h].AddRange(Enumerable.Repeat((byte)i, probabilities[h * 256 + i]));
 					}
 				}
-				for(int i = 0; i < 4; i++)
-					value = (value << 8) | b[p++];
+				rc_start();
 				for(int i = 0, p0 = 0, p1 = 0; i < total; i++)
 				{
-					uint mult = (high - low) / summed[p0 * 256 + 255];
+					uint mult = (rc_high - rc_low) / summed[p0 * 256 + 255];
 					if(mult == 0)
 					{
-						if(dsd_end - p >= 4)
-							for(int j = 0; j < 4; j++)
-								value = (value << 8) | b[p++];
-						low = 0;
-						high = uint.MaxValue;
-						mult = high / summed[p0 * 256 + 255];
+						if(dsd_end - dsd_pos >= 4)
+							rc_start();
+						rc_low = 0;
+						rc_high = uint.MaxValue;
+						mult = rc_high / summed[p0 * 256 + 255];
 					}
-					int code = buf[i] = lookup[p0][(int)((value - low) / mult)];
+					int code = buf[i] = lookup[p0][(int)((rc_value - rc_low) / mult)];
 					if(code > 0)
-						low += summed[p0 * 256 + code - 1] * mult;
-					high = low + probabilities[p0 * 256 + code] * mult - 1;
+						rc_low += summed[p0 * 256 + code - 1] * mult;
+					rc_high = rc_low + probabilities[p0 * 256 + code] * mult - 1;
 					if(mono)
 						p0 = code & (bins - 1);
 					else
@@ -629,11 +635,11 @@ namespace WavPack
 						p0 = p1;
 						p1 = code & (bins - 1);
 					}
-					renormalize();
+					rc_renormalize();
 				}
 				return;
 			}
-			int rate_i = b[p++], rate_s = b[p++];
+			int rate_i = b[dsd_pos++], rate_s = b[dsd_pos++];
 			int[] ptable = new int[256];
 			int pv = 0x808000, rate = rate_i << 8;
 			for(int c = (rate + 128) >> 8; c-- > 0; )
@@ -650,54 +656,53 @@ namespace WavPack
 				}
 			}
 			int chans = mono ? 1 : 2;
-			int[,] f = new int[2, 8]; // filter6, filter1 to filter5, factor, byte
+			int[][] filters = { new int[8], new int[8] }; // filter6, filter1 to filter5, factor, byte
 			for(int ch = 0; ch < chans; ch++)
 			{
 				for(int j = 1; j <= 5; j++)
-					f[ch, j] = b[p++] << 12;
-				f[ch, 6] = (short)(b[p] | b[p + 1] << 8);
-				p += 2;
+					filters[ch][j] = b[dsd_pos++] << 12;
+				filters[ch][6] = (short)(b[dsd_pos] | b[dsd_pos + 1] << 8);
+				dsd_pos += 2;
 			}
-			for(int i = 0; i < 4; i++)
-				value = (value << 8) | b[p++];
+			rc_start();
 			for(int i = 0; i < total; i += chans)
 			{
 				for(int bit = 0; bit < 8; bit++)
 					for(int ch = 0; ch < chans; ch++)
 					{
-						int v = f[ch, 1] - f[ch, 5] + ((f[ch, 0] * f[ch, 6]) >> 2);
-						ref int pp = ref ptable[(v >> 8) & 0xff];
-						uint split = low + ((high - low) >> 8) * (uint)(pp >> 16);
-						int filter0;
-						if(value <= split)
+						int[] f = filters[ch];
+						int v = f[1] - f[5] + ((f[0] * f[6]) >> 2), index = (v >> 8) & 0xff, filter0;
+						uint split = rc_low + ((rc_high - rc_low) >> 8) * (uint)(ptable[index] >> 16);
+						if(rc_value <= split)
 						{
-							high = split;
-							pp += (0x010000fe - pp) >> 8;
+							rc_high = split;
+							ptable[index] += (0x010000fe - ptable[index]) >> 8;
 							filter0 = -1;
 						}
 						else
 						{
-							low = split + 1;
-							pp += (0x10000 - pp) >> 8;
+							rc_low = split + 1;
+							ptable[index] += (0x10000 - ptable[index]) >> 8;
 							filter0 = 0;
 						}
-						renormalize();
-						v += f[ch, 0] << 3;
-						f[ch, 7] = (f[ch, 7] << 1) | (filter0 & 1);
-						if((v ^ (v - (f[ch, 0] << 4))) < 0)
-							f[ch, 6] += ((v ^ filter0) >> 31) | 1;
-						f[ch, 1] += ((filter0 & 0x100000) - f[ch, 1]) >> 6;
-						f[ch, 2] += ((filter0 & 0x100000) - f[ch, 2]) >> 4;
-						f[ch, 3] += (f[ch, 2] - f[ch, 3]) >> 4;
-						f[ch, 4] += (f[ch, 3] - f[ch, 4]) >> 4;
-						v = (f[ch, 4] - f[ch, 5]) >> 4;
-						f[ch, 5] += v;
-						f[ch, 0] += (v - f[ch, 0]) >> 3;
+						if(((rc_high ^ rc_low) & 0xff000000) == 0)
+							rc_renormalize();
+						v += f[0] << 3;
+						f[7] = (f[7] << 1) | (filter0 & 1);
+						if((v ^ (v - (f[0] << 4))) < 0)
+							f[6] += ((v ^ filter0) >> 31) | 1;
+						f[1] += ((filter0 & 0x100000) - f[1]) >> 6;
+						f[2] += ((filter0 & 0x100000) - f[2]) >> 4;
+						f[3] += (f[2] - f[3]) >> 4;
+						f[4] += (f[3] - f[4]) >> 4;
+						v = (f[4] - f[5]) >> 4;
+						f[5] += v;
+						f[0] += (v - f[0]) >> 3;
 					}
 				for(int ch = 0; ch < chans; ch++)
 				{
-					buf[i + ch] = f[ch, 7] & 0xff;
-					f[ch, 6] -= (f[ch, 6] + 512) >> 10;
+					buf[i + ch] = filters[ch][7] & 0xff;
+					filters[ch][6] -= (filters[ch][6] + 512) >> 10;
 				}
 			}
 		}

@@ -65,7 +65,7 @@ namespace WavPack
 			}
 		}
 
-		internal static int exp2s(int log)
+		private static int exp2s(int log)
 		{
 			if(log < 0)
 				return -exp2s(-log);

@@ -68,7 +68,6 @@ namespace WavPack
 					{
 						count = (int)h.block_samples;
 						output = new int[count * rc];
-						wpc.frame_index = h.block_index;
 					}
 					for(int c = 0; c < ch && got < rc; c++, got++)
 						for(int i = 0; i < count; i++)

@@ -26,7 +26,7 @@ namespace WavPack
 		internal BinaryReader reader;
 		internal string error_message;
 		internal WavpackHeader header;
-		internal long first_block, next_block, total_samples, frame_index;
+		internal long first_block, next_block, total_samples;
 		internal int num_channels, reduced_channels, dsd_multiplier = 1, xmode;
 		internal uint sample_rate, config_flags;
 		internal bool has_config;

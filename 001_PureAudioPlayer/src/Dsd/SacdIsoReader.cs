@@ -136,7 +136,7 @@ namespace PureAudioPlayer.Dsd
                 ReadIndexTable(area1Start + indexTableSector, dstDataSize, startSector);
 
             _dataStartPosition = startSector * _blockSize + _blockStartOffset;
-            _dataEndPosition = endSector * _blockSize + _blockStartOffset;
+            _dataEndPosition = (endSector + 1) * _blockSize + _blockStartOffset;
 
             if (0 == format)
                 _length = (long)(((decimal)(minutes * 60 + seconds) + (decimal)frames / 75) * sampleRate / 8 * channels);
@@ -202,7 +202,7 @@ namespace PureAudioPlayer.Dsd
                     while (((value = _reader.ReadByte()) != 0) && count < chars.Length)
                         chars[count++] = (Char)value;
 
-                    _texts.Add((SacdIsoText)i, new String(chars, 0, count).Replace("SACD", String.Empty).Trim());
+                    _texts.Add((SacdIsoText)((i < 8 ? 0 : 18) + i % 4 * 2 + i % 8 / 4), new String(chars, 0, count).Replace("SACD", String.Empty).Trim());
                 }
             }
         }

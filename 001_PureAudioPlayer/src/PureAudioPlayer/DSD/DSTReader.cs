@@ -134,7 +134,7 @@ namespace PureAudioPlayer.Dsd {
 
             ReadFilterCoefSets(ref _filter);
             ReadProbabilityTables(ref _ptable);
-            return ReadArithmeticCodedData();
+            return DecodeArithmeticCodedData(ReadArithmeticCodedData());
         }
 
         private int RiceDecode(int m) {
@@ -610,6 +610,101 @@ namespace PureAudioPlayer.Dsd {
 
             if ((result.Length > 0) && (result[0] != 0)) {
                 throw new Exception("Invalid Arithmetic Coded Data");
+            }
+
+            return result;
+        }
+
+        private byte[][] Table4Bit(Segment seg, int bits) {
+            var table = new byte[_channels][];
+            for (var ch = 0; ch < _channels; ch++) {
+                table[ch] = new byte[bits];
+                for (int ns = 0, start = 0; ns < seg.NrOfSegments[ch]; ns++) {
+                    var end = ns == seg.NrOfSegments[ch] - 1 ? bits : start + (int)(seg.Resolution * 8 * seg.SegmentLen[ch][ns]);
+                    Array.Fill(table[ch], (byte)seg.Table4Segment[ch][ns], start, end - start);
+                    start = end;
+                }
+            }
+            return table;
+        }
+
+        // ISO/IEC 14496-3 10.11: arithmetic decoding of the residual, the FIR prediction of each bit
+        private byte[] DecodeArithmeticCodedData(byte[] data) {
+            var bits = _maxFrameLength * 8;
+            var result = new byte[_maxFrameLength * _channels];
+            var filter4Bit = Table4Bit(FSeg, bits);
+            var ptable4Bit = Table4Bit(PSeg, bits);
+
+            var filters = new short[NrOfFilters][];
+            for (var f = 0; f < NrOfFilters; f++) {
+                filters[f] = new short[16 * 256];
+                for (var j = 0; j < 16; j++) {
+                    var n = Math.Clamp(PredOrder[f] - j * 8, 0, 8);
+                    for (var k = 0; k < 256; k++) {
+                        var v = 0;
+                        for (var l = 0; l < n; l++) {
+                            v += (((k >> l) & 1) * 2 - 1) * ICoefA[f][j * 8 + l];
+                        }
+                        filters[f][j * 256 + k] = (short)v;
+                    }
+                }
+            }
+
+            uint a = 4095, c = 0;
+            var pos = 1;
+            for (; pos <= 12; pos++) {
+                c = (c << 1) | (pos < data.Length ? data[pos] : 0u);
+            }
+
+            int Residual(int p) {
+                var q = ((a >> 8) | ((a >> 7) & 1)) * (uint)p;
+                var e = c < a - q ? 1 : 0;
+                if (e == 1) {
+                    a -= q;
+                } else {
+                    c -= a - q;
+                    a = q;
+                }
+                for (; a < 2048; pos++) {
+                    a <<= 1;
+                    c = (c << 1) | (pos < data.Length ? data[pos] : 0u);
+                }
+                return e;
+            }
+
+            var x = ICoefA[0][0] & 127;
+            var reversed = 0;
+            for (var i = 0; i < 7; i++) {
+                reversed |= ((x >> i) & 1) << (6 - i);
+            }
+            Residual(reversed + 1);
+
+            var lo = new ulong[_channels];
+            var hi = new ulong[_channels];
+            Array.Fill(lo, 0xAAAAAAAAAAAAAAAAul);
+            Array.Fill(hi, 0xAAAAAAAAAAAAAAAAul);
+
+            for (var i = 0; i < bits; i++) {
+                for (var ch = 0; ch < _channels; ch++) {
+                    var f = filter4Bit[ch][i];
+                    var table = filters[f];
+                    var sum = 0;
+                    for (int j = 0, end = (PredOrder[f] + 7) >> 3; j < end; j++) {
+                        sum += table[j * 256 + (byte)(j < 8 ? lo[ch] >> (j * 8) : hi[ch] >> (j * 8 - 64))];
+                    }
+                    var predict = (short)sum;
+
+                    int p = 128;
+                    if (HalfProb[ch] == 0 || i >= NrOfHalfBits[ch]) {
+                        var t = ptable4Bit[ch][i];
+                        p = POne[t][Math.Min(Math.Abs((int)predict) >> 3, PtableLen[t] - 1)];
+                    }
+
+                    var bit = ((predict >> 15) ^ Residual(p)) & 1;
+                    result[(i >> 3) * _channels + ch] |= (byte)(bit << (7 - (i & 7)));
+                    hi[ch] = (hi[ch] << 1) | (lo[ch] >> 63);
+                    lo[ch] = (lo[ch] << 1) | (uint)bit;
+                }
             }
 
             return result;

@@ -201,9 +201,9 @@ namespace PureAudioPlayer.Dsd
                         int framePeriod = _waveFormat.SampleRate / 8;
                         long index = value / _waveFormat.Channels * _frameRate.Value / framePeriod; //indexes use DST sample rate
                         _position = ((index * framePeriod) / _frameRate.Value) * _waveFormat.Channels;
-                        _stream.Position = (long)_indexes[(int)index].Position;
+                        _stream.Position = (long)_indexes[(int)index].Position - 12; //offsets point at the DSTF data
+                        ClearOverflow();
                     }
-                    ClearOverflow();
 					return;
 				}
 

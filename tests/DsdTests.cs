@@ -56,7 +56,7 @@ namespace PureAudioPlayer.Tests
         [Fact]
         public void DffDsd()
         {
-            var path = WriteDff("DSD ", Chunk("DSD ", Dsd.Value), Chunk("DIIN", Chunk("DIAR", Be(5, 4), A("Group")), Chunk("DITI", Be(4, 4), A("Tune"))));
+            var path = WriteDff("DSD ", Chunk("DSD ", Dsd.Value), Chunk("DIIN", Chunk("EMID", A("odd")), Chunk("DIAR", Be(5, 4), A("Group")), Chunk("DITI", Be(4, 4), A("Tune"))));
             using var reader = new DffFileReader(path);
             Assert.Equal(("Tune", "Group"), (reader.FileInfo.Title, reader.FileInfo.Artist));
             Assert.Equal(Dsd.Value, Tool.ReadAll(reader));
@@ -82,12 +82,14 @@ namespace PureAudioPlayer.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void SacdIso(bool dst)
+        [InlineData(2)] // DSD 3 frames in 14 sectors
+        [InlineData(3)] // DSD 3 in 16
+        [InlineData(0)] // DST
+        public void SacdIso(int format)
         {
+            var dst = format == 0;
             var frames = dst ? DstFrames() : Enumerable.Range(0, 30).Select(i => Dsd.Value[(i * Frame)..((i + 1) * Frame)]).ToList();
-            using var reader = new SacdIsoReader(WriteIso(frames, dst));
+            using var reader = new SacdIsoReader(WriteIso(frames, format));
             Assert.Equal(dst, reader.SourceInfo.ContainsKey("format"));
             Assert.Equal(("Album", "Artist", (short)2024, "1/2"), (reader.FileInfo.Title, reader.FileInfo.Artist, reader.FileInfo.Year, reader.FileInfo.Disk));
             Assert.Equal(new[] { "1 Title 1 Singer 1 0", "2 Title 2 Singer 2 10", "3 Title 3 Singer 3 20" },
@@ -201,15 +203,16 @@ namespace PureAudioPlayer.Tests
         /// <summary>
         /// SACD image, 2048-byte sectors: master TOC at 510 and its text at 511, the 2-channel area TOC at 540 with
         /// track lists and track text after it, then audio sectors from 544: a header byte, packet infos, frame infos
-        /// (time codes), 2016 bytes of frame data and a padding packet. Tracks of 10 frames each.
+        /// (time codes), 2016 (3 in 16: 1764) bytes of frame data and a padding packet. Tracks of 10 frames each.
         /// </summary>
-        static string WriteIso(List<byte[]> frames, bool dst)
+        static string WriteIso(List<byte[]> frames, int format)
         {
+            var (dst, payload) = (format == 0, format == 3 ? 1764 : 2016);
             var audio = frames.SelectMany(f => f).ToArray();
             var starts = new List<int> { 0 };
             foreach (var f in frames)
                 starts.Add(starts[^1] + f.Length);
-            var sectors = (audio.Length + 2015) / 2016;
+            var sectors = (audio.Length + payload - 1) / payload;
             var image = new byte[(544 + sectors) * 2048];
             void Put(int sector, int offset, params byte[] data) => data.CopyTo(image, sector * 2048 + offset);
             byte[] Time(int frame) => [(byte)(frame / 4500), (byte)(frame / 75 % 60), (byte)(frame % 75), 0];
@@ -224,7 +227,7 @@ namespace PureAudioPlayer.Tests
             Put(511, 96, A("Publisher"));
 
             Put(540, 0, [.. A("TWOCHTOC"), 1, 20, 0, 4]);
-            Put(540, 20, 4, (byte)(dst ? 0 : 2));
+            Put(540, 20, 4, (byte)format);
             Put(540, 32, 2);
             Put(540, 64, [.. Time(frames.Count)[..3], 0, 0, 3, 0, 0, .. Be(544, 4), .. Be(544 + sectors - 1, 4), 1]);
             Put(540, 128, Be(3, 2));
@@ -233,8 +236,8 @@ namespace PureAudioPlayer.Tests
             Put(543, 0, A("SACDTTxt"));
             for (var t = 0; t < 3; t++)
             {
-                Put(541, 8 + 4 * t, Be(544 + starts[10 * t] / 2016, 4));
-                Put(541, 1028 + 4 * t, Be(starts[10 * t + 10] / 2016 - starts[10 * t] / 2016, 4));
+                Put(541, 8 + 4 * t, Be(544 + starts[10 * t] / payload, 4));
+                Put(541, 1028 + 4 * t, Be(starts[10 * t + 10] / payload - starts[10 * t] / payload, 4));
                 Put(542, 8 + 4 * t, Time(10 * t));
                 Put(542, 1028 + 4 * t, Time(10));
                 Put(543, 8 + 2 * t, Be(64 + 64 * t, 2));
@@ -245,7 +248,7 @@ namespace PureAudioPlayer.Tests
             {
                 var packets = new List<byte[]>();
                 var infos = new List<byte[]>();
-                for (int p = s * 2016, end = Math.Min(p + 2016, audio.Length); p < end;)
+                for (int p = s * payload, end = Math.Min(p + payload, audio.Length); p < end;)
                 {
                     var k = starts.FindLastIndex(x => x <= p);
                     var size = Math.Min(end, starts[k + 1]) - p;
@@ -255,9 +258,9 @@ namespace PureAudioPlayer.Tests
                     p += size;
                 }
                 var header = 1 + 2 * packets.Count + 2 + infos.Sum(i => i.Length);
-                var padding = 2048 - header - Math.Min(2016, audio.Length - s * 2016);
+                var padding = 2048 - header - Math.Min(payload, audio.Length - s * payload);
                 Put(544 + s, 0, [(byte)((packets.Count + 1) << 5 | infos.Count << 2 | (dst ? 1 : 0)), .. packets.SelectMany(x => x),
-                    (byte)(7 << 3 | padding >> 8), (byte)padding, .. infos.SelectMany(x => x), .. audio.AsSpan(s * 2016, 2048 - header - padding)]);
+                    (byte)(7 << 3 | padding >> 8), (byte)padding, .. infos.SelectMany(x => x), .. audio.AsSpan(s * payload, 2048 - header - padding)]);
             }
             return Save("a.iso", image);
         }

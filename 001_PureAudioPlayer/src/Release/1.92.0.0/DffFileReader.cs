@@ -160,7 +160,7 @@ namespace PureAudioPlayer.Dsd
 					case "DIIN":
 						break;
 					default:
-						_stream.Position += (long)length;
+						_stream.Position += (long)length + (length & 1); //even-sized
 						break;
 				}
 			}

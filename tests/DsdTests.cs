@@ -106,11 +106,8 @@ namespace PureAudioPlayer.Tests
             Assert.True(reader.Prev());
             AssertTrack(reader, 1);
             Assert.False(reader.Prev());
-            if (!dst)
-            {
-                reader.Position = 100001; // to its sector's start; the frame begun before is left out
-                Assert.Equal(Dsd.Value[(11 * Frame)..], Tool.ReadAll(reader));
-            }
+            reader.Position = 100001; // DSD: to its sector, the frame begun before left out; DST: to the next access point
+            Assert.Equal(Dsd.Value[((dst ? 20 : 11) * Frame)..], Tool.ReadAll(reader));
         }
 
         static void AssertTrack(SacdIsoReader reader, int number)
@@ -201,9 +198,10 @@ namespace PureAudioPlayer.Tests
         }
 
         /// <summary>
-        /// SACD image, 2048-byte sectors: master TOC at 510 and its text at 511, the 2-channel area TOC at 540 with
-        /// track lists and track text after it, then audio sectors from 544: a header byte, packet infos, frame infos
-        /// (time codes), 2016 (3 in 16: 1764) bytes of frame data and a padding packet. Tracks of 10 frames each.
+        /// SACD image, 2048-byte sectors: master TOC at 510 and its text at 511; the 2-channel area TOC at 540 with
+        /// track lists at 541 and 542, for DST the access list at 545 (an entry each 10 frames), track text at 545
+        /// (DST: 577); audio sectors from 580: a header byte, packet infos, frame infos (time codes), 2016 (3 in 16:
+        /// 1764) bytes of frame data, a padding packet. Tracks of 10 frames each.
         /// </summary>
         static string WriteIso(List<byte[]> frames, int format)
         {
@@ -213,35 +211,38 @@ namespace PureAudioPlayer.Tests
             foreach (var f in frames)
                 starts.Add(starts[^1] + f.Length);
             var sectors = (audio.Length + payload - 1) / payload;
-            var image = new byte[(544 + sectors) * 2048];
+            var text = dst ? 577 : 545;
+            var image = new byte[(580 + sectors) * 2048];
             void Put(int sector, int offset, params byte[] data) => data.CopyTo(image, sector * 2048 + offset);
             byte[] Time(int frame) => [(byte)(frame / 4500), (byte)(frame / 75 % 60), (byte)(frame % 75), 0];
 
             Put(510, 0, [.. A("SACDMTOC"), 1, 20, 0, 0, 0, 0, 0, 0, 0, 2, 0, 1, 0, 0, 0, 0, .. A("CAT-1".PadRight(16))]);
             Put(510, 64, Be(540, 4));
-            Put(510, 84, Be(4, 2));
+            Put(510, 84, Be(text - 539, 2));
             Put(510, 120, [.. Be(2024, 2), 5, 6, 0, 0, 0, 0, 1]);
             Put(511, 0, [.. A("SACDText"), 0, 0, 0, 0, 0, 0, 0, 0, .. Be(64, 2), .. Be(80, 2), .. Be(96, 2)]);
             Put(511, 64, A("Album"));
             Put(511, 80, A("Artist"));
             Put(511, 96, A("Publisher"));
 
-            Put(540, 0, [.. A("TWOCHTOC"), 1, 20, 0, 4]);
+            Put(540, 0, [.. A("TWOCHTOC"), 1, 20, .. Be(text - 539, 2)]);
             Put(540, 20, 4, (byte)format);
             Put(540, 32, 2);
-            Put(540, 64, [.. Time(frames.Count)[..3], 0, 0, 3, 0, 0, .. Be(544, 4), .. Be(544 + sectors - 1, 4), 1]);
-            Put(540, 128, Be(3, 2));
+            Put(540, 64, [.. Time(frames.Count)[..3], 0, 0, 3, 0, 0, .. Be(580, 4), .. Be(580 + sectors - 1, 4), 1]);
+            Put(540, 128, [.. Be(text - 540, 2), 0, 0, 0, (byte)(dst ? 5 : 0)]);
             Put(541, 0, A("SACDTRL1"));
             Put(542, 0, A("SACDTRL2"));
-            Put(543, 0, A("SACDTTxt"));
+            Put(545, 0, dst ? [.. A("SACD_ACC"), 0, 3, 10] : []);
+            Put(text, 0, A("SACDTTxt"));
             for (var t = 0; t < 3; t++)
             {
-                Put(541, 8 + 4 * t, Be(544 + starts[10 * t] / payload, 4));
-                Put(541, 1028 + 4 * t, Be(starts[10 * t + 10] / payload - starts[10 * t] / payload, 4));
+                Put(541, 8 + 4 * t, Be(580 + starts[10 * t] / payload, 4));
+                Put(541, 1028 + 4 * t, Be((starts[10 * t + 10] - 1) / payload - starts[10 * t] / payload + 1, 4));
                 Put(542, 8 + 4 * t, Time(10 * t));
                 Put(542, 1028 + 4 * t, Time(10));
-                Put(543, 8 + 2 * t, Be(64 + 64 * t, 2));
-                Put(543, 64 + 64 * t, [2, 0, 0, 0, 1, 0x20, .. A($"Title {t + 1}"), 0, 0, 2, 0x20, .. A($"Singer {t + 1}"), 0]);
+                Put(545, 16 + 5 * t, dst ? Be(580 + starts[10 * t] / payload, 5) : []);
+                Put(text, 8 + 2 * t, Be(64 + 64 * t, 2));
+                Put(text, 64 + 64 * t, [2, 0, 0, 0, 1, 0x20, .. A($"Title {t + 1}"), 0, 0, 2, 0x20, .. A($"Singer {t + 1}"), 0]);
             }
 
             for (var s = 0; s < sectors; s++)
@@ -259,7 +260,7 @@ namespace PureAudioPlayer.Tests
                 }
                 var header = 1 + 2 * packets.Count + 2 + infos.Sum(i => i.Length);
                 var padding = 2048 - header - Math.Min(payload, audio.Length - s * payload);
-                Put(544 + s, 0, [(byte)((packets.Count + 1) << 5 | infos.Count << 2 | (dst ? 1 : 0)), .. packets.SelectMany(x => x),
+                Put(580 + s, 0, [(byte)((packets.Count + 1) << 5 | infos.Count << 2 | (dst ? 1 : 0)), .. packets.SelectMany(x => x),
                     (byte)(7 << 3 | padding >> 8), (byte)padding, .. infos.SelectMany(x => x), .. audio.AsSpan(s * payload, 2048 - header - padding)]);
             }
             return Save("a.iso", image);

@@ -91,7 +91,7 @@ namespace PureAudioPlayer.Tests
             var frames = dst ? DstFrames() : Enumerable.Range(0, 30).Select(i => Dsd.Value[(i * Frame)..((i + 1) * Frame)]).ToList();
             using var reader = new SacdIsoReader(WriteIso(frames, format));
             Assert.Equal(dst, reader.SourceInfo.ContainsKey("format"));
-            Assert.Equal(("Album", "Artist", (short)2024, "1/2"), (reader.FileInfo.Title, reader.FileInfo.Artist, reader.FileInfo.Year, reader.FileInfo.Disk));
+            Assert.Equal(("Album", "Artist", (short)2024, "2/2"), (reader.FileInfo.Title, reader.FileInfo.Artist, reader.FileInfo.Year, reader.FileInfo.Disk));
             Assert.Equal(new[] { "1 Title 1 Singer 1 0", "2 Title 2 Singer 2 10", "3 Title 3 Singer 3 20" },
                 reader.TracksInfo.Select(t => $"{t.Number} {t.Title} {t.Performer} {Math.Round(t.Start.TotalSeconds * 75)}"));
             Assert.Equal(Dsd.Value, Tool.ReadAll(reader));
@@ -198,7 +198,7 @@ namespace PureAudioPlayer.Tests
         }
 
         /// <summary>
-        /// SACD image, 2048-byte sectors: master TOC at 510 and its text at 511; the 2-channel area TOC at 540 with
+        /// SACD image of disc 2 of 2 (track offset 3), 2048-byte sectors: master TOC at 510 and its text at 511; the 2-channel area TOC at 540 with
         /// track lists at 541 and 542, for DST the access list at 545 (an entry each 10 frames), track text at 545
         /// (DST: 577); audio sectors from 580: a header byte, packet infos, frame infos (time codes), 2016 (3 in 16:
         /// 1764) bytes of frame data, a padding packet. Tracks of 10 frames each.
@@ -216,7 +216,7 @@ namespace PureAudioPlayer.Tests
             void Put(int sector, int offset, params byte[] data) => data.CopyTo(image, sector * 2048 + offset);
             byte[] Time(int frame) => [(byte)(frame / 4500), (byte)(frame / 75 % 60), (byte)(frame % 75), 0];
 
-            Put(510, 0, [.. A("SACDMTOC"), 1, 20, 0, 0, 0, 0, 0, 0, 0, 2, 0, 1, 0, 0, 0, 0, .. A("CAT-1".PadRight(16))]);
+            Put(510, 0, [.. A("SACDMTOC"), 1, 20, 0, 0, 0, 0, 0, 0, 0, 2, 0, 2, 0, 0, 0, 0, .. A("CAT-1".PadRight(16))]);
             Put(510, 64, Be(540, 4));
             Put(510, 84, Be(text - 539, 2));
             Put(510, 120, [.. Be(2024, 2), 5, 6, 0, 0, 0, 0, 1]);
@@ -228,7 +228,7 @@ namespace PureAudioPlayer.Tests
             Put(540, 0, [.. A("TWOCHTOC"), 1, 20, .. Be(text - 539, 2)]);
             Put(540, 20, 4, (byte)format);
             Put(540, 32, 2);
-            Put(540, 64, [.. Time(frames.Count)[..3], 0, 0, 3, 0, 0, .. Be(580, 4), .. Be(580 + sectors - 1, 4), 1]);
+            Put(540, 64, [.. Time(frames.Count)[..3], 0, 3, 3, 0, 0, .. Be(580, 4), .. Be(580 + sectors - 1, 4), 1]);
             Put(540, 128, [.. Be(text - 540, 2), 0, 0, 0, (byte)(dst ? 5 : 0)]);
             Put(541, 0, A("SACDTRL1"));
             Put(542, 0, A("SACDTRL2"));

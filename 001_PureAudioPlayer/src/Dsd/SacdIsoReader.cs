@@ -126,8 +126,8 @@ namespace PureAudioPlayer.Dsd
             _secondsSpeed = _waveFormat.AverageBytesPerSecond;
             _framesSpeed = _waveFormat.AverageBytesPerSecond / 75;
 
-            ReadTracksPosition1(area1Start + (uint)1 + tracksCount1, tracksCount2);
-            ReadTracksPosition2(area1Start + (uint)1 + tracksCount1 + (uint)1, tracksCount2);
+            ReadTracksPosition1(area1Start + (uint)1, tracksCount2);
+            ReadTracksPosition2(area1Start + (uint)1 + (uint)1, tracksCount2);
 
             if (textTableSector > 0)
                 ReadTracksText(area1Start + textTableSector, tracksCount2);

@@ -160,7 +160,7 @@ namespace PureAudioPlayer.Dsd
 					case "DIIN":
 						break;
 					default:
-						_stream.Position += (long)length;
+						_stream.Position += (long)length + (length & 1); //even-sized
 						break;
 				}
 			}
@@ -201,9 +201,9 @@ namespace PureAudioPlayer.Dsd
                         int framePeriod = _waveFormat.SampleRate / 8;
                         long index = value / _waveFormat.Channels * _frameRate.Value / framePeriod; //indexes use DST sample rate
                         _position = ((index * framePeriod) / _frameRate.Value) * _waveFormat.Channels;
-                        _stream.Position = (long)_indexes[(int)index].Position;
+                        _stream.Position = (long)_indexes[(int)index].Position - 12; //offsets point at the DSTF data
+                        ClearOverflow();
                     }
-                    ClearOverflow();
 					return;
 				}
 

@@ -153,7 +153,7 @@ namespace PureAudioPlayer.Console
             var core = (Environment.ProcessorCount >> 1) - 1;
             if (core >= 0)
                 process.ProcessorAffinity = (IntPtr)(1 << core);
-            process.PriorityClass = ProcessPriorityClass.High;
+            try { process.PriorityClass = ProcessPriorityClass.High; } catch (System.ComponentModel.Win32Exception) { } // Linux: only root may raise it
             Thread.CurrentThread.Priority = ThreadPriority.Highest;
 
             var windowWidth = System.Console.WindowWidth;

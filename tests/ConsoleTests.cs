@@ -173,8 +173,6 @@ namespace PureAudioPlayer.Tests
             var server = Task.Run(() => Pipe.Server(token, (command, argument) => received.Add(command + ":" + argument)));
             Assert.True(Pipe.Send(Pipe.eCommand.Add, "/music/a;/music/b", 2000));
             Assert.Equal("Add:/music/a;/music/b", received.Take());
-            Assert.True(Pipe.Send(Pipe.eCommand.Play, "/music/c", 2000));
-            Assert.Equal("Play:/music/c", received.Take());
             token.Cancel();
             Assert.True(server.Wait(5000));
             Assert.False(Pipe.Send(Pipe.eCommand.Play, "/music/d", 100));

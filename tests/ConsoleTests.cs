@@ -178,6 +178,47 @@ namespace PureAudioPlayer.Tests
             Assert.False(Pipe.Send(Pipe.eCommand.Play, "/music/d", 100));
         }
 
+        [Fact]
+        public void FolderNameTypedIntoThePlayerIsAddedToItsQueue()
+        {
+            var dir = Tool.TempDir();
+            Directory.CreateDirectory(Path.Combine(dir, "music"));
+            Directory.CreateDirectory(Path.Combine(dir, "Extra"));
+            Wav(dir, "music/a.wav", frames: 44100 * 30);
+            Wav(dir, "music/b.wav");
+            Wav(dir, "Extra/c.wav");
+            Wav(dir, "Extra/d.wav");
+            var outDir = new DirectoryInfo(AppContext.BaseDirectory);
+            var program = Path.Combine(outDir.Parent.Parent.Parent.Parent.FullName, "bin", outDir.Parent.Name, outDir.Name, "PureAudioPlayer.Console");
+            var socket = "pap-" + Guid.NewGuid().ToString("N");
+            string Tmux(params string[] args)
+            {
+                try { return Encoding.UTF8.GetString(Tool.Run("tmux", new[] { "-L", socket }.Concat(args).ToArray())); }
+                catch (InvalidOperationException) { return null; }
+            }
+            string WaitFor(string text)
+            {
+                var screen = string.Empty;
+                for (int i = 0; i < 100 && !screen.Contains(text); i++, Thread.Sleep(100))
+                    screen = Tmux("capture-pane", "-p", "-J", "-t", "p") ?? string.Empty;
+                return screen;
+            }
+            Tmux("new-session", "-d", "-s", "p", "-x", "120", "-y", "40", "-c", dir, program, "music");
+            try
+            {
+                Assert.Contains("Output:", WaitFor("Output:"));
+                Tmux("send-keys", "-t", "p", "-l", "Extra");
+                Assert.Contains("Queue: 4 files", WaitFor("Queue: 4 files"));
+                Tmux("send-keys", "-t", "p", "Escape");
+                for (int i = 0; i < 100 && Tmux("has-session", "-t", "p") != null; i++)
+                    Thread.Sleep(100);
+            }
+            finally
+            {
+                Tmux("kill-server");
+            }
+        }
+
         private sealed class BlockingQueue : System.Collections.Concurrent.BlockingCollection<string>
         {
             public new string Take() => TryTake(out var item, 5000) ? item : null;

@@ -418,8 +418,9 @@ namespace PureAudioPlayer.Console
                                 if (System.Console.KeyAvailable)
                                 {
                                     var keyInfo = System.Console.ReadKey(true);
-                                    while (System.Console.KeyAvailable)
-                                        keyInfo = System.Console.ReadKey(true);
+                                    if (keyInfo.Modifiers != ConsoleModifiers.Shift)
+                                        while (System.Console.KeyAvailable)
+                                            keyInfo = System.Console.ReadKey(true);
 
                                     key = keyInfo.Key;
                                     if (key == ConsoleKey.Spacebar)

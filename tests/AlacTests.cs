@@ -126,5 +126,17 @@ namespace PureAudioPlayer.Tests
             var pcm = Tool.Signal(44100, 2, bits, 3000);
             AssertReads(pcm, new CafFileReader(Encode(pcm, 2, bits, "caf", "-c:a", codec)));
         }
+
+        // a little-endian CAF cut short plays what it holds, then ends
+        [Fact]
+        public void ReadsCafLpcmCutShort()
+        {
+            var pcm = Tool.Signal(44100, 2, 16, 3000);
+            var file = Encode(pcm, 2, 16, "caf", "-c:a", "pcm_s16le");
+            File.WriteAllBytes(file, File.ReadAllBytes(file).SkipLast(1200).ToArray());
+            var read = System.Threading.Tasks.Task.Run(() => Tool.ReadAll(new CafFileReader(file), 12000));
+            Assert.True(read.Wait(10000));
+            Assert.Equal(pcm.SkipLast(1200), read.Result);
+        }
     }
 }

@@ -130,6 +130,7 @@ namespace PureAudioPlayer.Tests
             Assert.Equal(("Mix", dir), (scan.Title, scan.Directory));
             Assert.Equal(new[] { "2 a.wav", "B2.mp3" }.Select(n => Path.Combine(dir, n)), scan.Files);
             Assert.Equal(new[] { "/x/y.flac" }, ScanFiles.Get(new[] { "/x/y.flac" }).Files);
+            Assert.Equal(new[] { "X:\\" }, ScanFiles.Get(new[] { "X:\\" }).Files);
         }
 
         [Fact]
@@ -156,6 +157,18 @@ namespace PureAudioPlayer.Tests
                 Assert.Equal(7000 * 4, ReadAll(provider).Length);
                 Assert.Equal(b, provider.Current.FileName);
                 Assert.Equal(48000, provider.GetNext().WaveFormat.SampleRate);
+            }
+
+            // the player queues the file after b while the provider moves from a to b
+            var d = Wav(dir, "d.wav", frames: 3000, seed: 3);
+            GaplessWaveProvider queuing = null;
+            using (queuing = new GaplessWaveProvider(a, (from, to) => { if (to.FileName == b) Task.Run(() => queuing.SetNext(d)).Wait(200); }, null))
+            {
+                queuing.SetNext(b);
+                var first = new byte[10001 * 4];
+                Assert.Equal(first.Length, queuing.Read(first, 0, first.Length));
+                Assert.True(SpinWait.SpinUntil(() => queuing.HasNext, 5000));
+                Assert.Equal(new[] { a, b, d }.SelectMany(f => File.ReadAllBytes(f).Skip(44)), first.Concat(ReadAll(queuing)));
             }
         }
 

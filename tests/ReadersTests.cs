@@ -155,13 +155,14 @@ namespace PureAudioPlayer.Tests
         {
             var bytes = new byte[100].Concat(ApeTagBytes(("Album", "Record", 0), ("Artist", "Band", 0), ("AlbumArtist", "Various", 0),
                 ("Year", "05.05.2003", 0), ("Title", "Song", 0), ("Track", "4/12", 0), ("DiscNumber", "2", 0), ("DiscTotal", "3", 0),
-                ("Cuesheet", "FILE \"x.ape\" WAVE\nTRACK 01 AUDIO", 0))).ToArray();
+                ("Cuesheet", "FILE \"x.ape\" WAVE\nTRACK 01 AUDIO", 0), ("Cover Art (Front)", "jpeg", 2))).ToArray();
             var tag = ApeTag.ReadTagAtEnd(new MemoryStream(bytes));
             tag.Convert(out var fileInfo, out var trackInfo, out var count, out var cue);
 
             Assert.Equal(("Record", "Various", (short)2003, "2/3"), (fileInfo.Title, fileInfo.Artist, fileInfo.Year, fileInfo.Disk));
             Assert.Equal(("Song", "Band", (byte)4, (byte)12), (trackInfo.Title, trackInfo.Performer, trackInfo.Number, count));
             Assert.Equal(2, cue.Length);
+            Assert.False(tag.Data.ContainsKey("COVER ART (FRONT)"));
 
             Assert.Null(ApeTag.ReadTagAtEnd(new MemoryStream(new byte[200])));
             ApeTag.ReadTagAtEnd(new MemoryStream(ApeTagBytes(("Title", "Only", 0)))).Convert(out fileInfo, out trackInfo, out count, out cue);

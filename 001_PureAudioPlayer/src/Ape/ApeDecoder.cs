@@ -246,7 +246,7 @@ namespace PureAudioPlayer.Ape
 				throw new Exception("Block decoding ended!");
 			}
 
-			var blocks = (uint)(((count - offset) / _blockAlign) + _skipBlocks);
+			var blocks = (uint)((count / _blockAlign) + _skipBlocks);
 			var skip = (long)(_currentBlock + _skipBlocks) * _blockAlign;
 
 			Decode(blocks);
@@ -725,6 +725,30 @@ namespace PureAudioPlayer.Ape
 						else if (_bits == 8)
 						{
 							pBuffer[block] = (byte)(data[0] + 128);
+						}
+					}
+					else
+					{
+						var buffer = pBuffer + block * _blockAlign;
+
+						for (var channel = 0; channel < _channels; channel++)
+						{
+							if (_bits == 16)
+							{
+								*(short*)buffer = (short)data[channel];
+							}
+							else if (_bits == 24)
+							{
+								buffer[0] = (byte)(data[channel] & 0xff);
+								buffer[1] = (byte)((data[channel] >> 8) & 0xff);
+								buffer[2] = (byte)((data[channel] >> 16) & 0xff);
+							}
+							else if (_bits == 8)
+							{
+								*buffer = (byte)(data[channel] + 128);
+							}
+
+							buffer += _bits / 8;
 						}
 					}
 				}

@@ -37,22 +37,25 @@ namespace PureAudioPlayer
 
         public void SetNext(string filename)
         {
-            _readedBytes = null;
-            _next = Task.Run( () => 
+            lock (_lock)
             {
-                try
+                _readedBytes = null;
+                _next = Task.Run( () => 
                 {
-                    var tmp = new AudioFileReader(filename);
-                    var rb = new byte[tmp.WaveFormat.BlockAlign];
-                    tmp.Read(rb, 0, rb.Length);
-                    _readedBytes = rb;
-                    return tmp;
-                }
-                catch
-                {
-                    return null;
-                }
-            });
+                    try
+                    {
+                        var tmp = new AudioFileReader(filename);
+                        var rb = new byte[tmp.WaveFormat.BlockAlign];
+                        tmp.Read(rb, 0, rb.Length);
+                        _readedBytes = rb;
+                        return tmp;
+                    }
+                    catch
+                    {
+                        return null;
+                    }
+                });
+            }
         }
 
         public AudioFileReader GetNext()
@@ -71,11 +74,11 @@ namespace PureAudioPlayer
 
             if (current < count)
             {
-                var next = _next?.GetAwaiter().GetResult();
-
-                if (next != null && next.WaveFormat.Equals(_current.WaveFormat))
+                lock (_lock)
                 {
-                    lock (_lock)
+                    var next = _next?.GetAwaiter().GetResult();
+
+                    if (next != null && next.WaveFormat.Equals(_current.WaveFormat))
                     {
                         _before?.Invoke(_current, next);
 
@@ -92,15 +95,14 @@ namespace PureAudioPlayer
 
                         tmpt.Dispose();
                         tmpo.Dispose();
-                    }
 
+                        Array.Copy(_readedBytes, 0, buffer, offset + current, _readedBytes.Length);
+                        current += _readedBytes.Length;
 
-                    Array.Copy(_readedBytes, 0, buffer, offset + current, _readedBytes.Length);
-                    current += _readedBytes.Length;
-
-                    if (current < count)
-                    {
-                        current += _current.Read(buffer, offset + current, count - current);
+                        if (current < count)
+                        {
+                            current += _current.Read(buffer, offset + current, count - current);
+                        }
                     }
                 }
             }

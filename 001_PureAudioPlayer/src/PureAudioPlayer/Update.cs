@@ -130,7 +130,17 @@ namespace PureAudioPlayer
 
                         File.Move(file.FullName, Path.Combine(directoryPath, file.Name));
                     }
-                    ZipFile.ExtractToDirectory(zipPath, startPath);
+                    try
+                    {
+                        ZipFile.ExtractToDirectory(zipPath, startPath);
+                    }
+                    catch
+                    {
+                        // архив не распакован: возвращаем текущие файлы на место
+                        foreach (var filepath in Directory.GetFiles(directoryPath))
+                            File.Move(filepath, Path.Combine(startPath, Path.GetFileName(filepath)), true);
+                        throw;
+                    }
                     try
                     {
                         File.Delete(zipPath);

@@ -36,7 +36,8 @@ namespace PureAudioPlayer.Console
                 return ret;
             }
 
-            ret.Directory = ret.Directory.TrimEnd('\\');
+            if (!ret.Directory.EndsWith(":\\"))
+                ret.Directory = ret.Directory.TrimEnd('\\');
 
 
             if (Directory.Exists(ret.Directory))

@@ -50,7 +50,7 @@ namespace PureAudioPlayer.Tag
 						for(int i = 0; i < (long)tagItemCount && stream.Position - tagStart < tagSize; i++)
 						{
 							uint tagItemLen = reader.ReadUInt32();
-							uint tagItemFlags = reader.ReadUInt32R();
+							uint tagItemFlags = reader.ReadUInt32();
 							StringBuilder chars = new StringBuilder();
 							byte b;
 							while((b = reader.ReadByte()) != 0)

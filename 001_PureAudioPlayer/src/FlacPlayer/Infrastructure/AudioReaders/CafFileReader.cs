@@ -304,7 +304,13 @@ namespace PureAudioPlayer
                         {
                                 if(_littleEndean)
                                 {
-                                        read = _stream.Read(buffer, offset, count);
+                                        var bytes = _stream.Read(buffer, offset + read, count - read);
+                                        if(bytes == 0)
+                                        {
+                                                break;
+                                        }
+
+                                        read += bytes;
                                 }
                                 else
                                 {

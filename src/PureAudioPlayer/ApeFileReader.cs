@@ -124,14 +124,14 @@ namespace PureAudioPlayer
 		private void ReadFrame()
 		{
 			var start = _seekTable[_frame];
-			var reminder = (int)((start - _seekTable[0]) % 4);
+			var remainder = (int)((start - _seekTable[0]) % 4);
 			var last = _frame == _seekTable.Length - 1;
-			var frame = new byte[((last ? _dataEnd : _seekTable[_frame + 1]) - start + reminder + 11) & ~3];
+			var frame = new byte[((last ? _dataEnd : _seekTable[_frame + 1]) - start + remainder + 11) & ~3];
 
-			_stream.Position = start - reminder;
+			_stream.Position = start - remainder;
 			_stream.ReadAtLeast(frame, frame.Length, false);
 
-			_decoder.Assign(frame, last ? _finalFrameBlocks : _blocksPerFrame, reminder);
+			_decoder.Assign(frame, last ? _finalFrameBlocks : _blocksPerFrame, remainder);
 			_frame++;
 		}
 

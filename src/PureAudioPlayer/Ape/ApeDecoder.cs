@@ -93,7 +93,7 @@ namespace PureAudioPlayer.Ape
 		/// <summary>
 		/// Predictors.
 		/// </summary>
-		private IPedictorDecompress[] _aryPredictor;
+		private IPredictorDecompress[] _aryPredictor;
 
 		/// <summary>
 		/// UnBitArray states.
@@ -191,15 +191,15 @@ namespace PureAudioPlayer.Ape
 		/// </summary>
 		/// <param name="frame">Data block of one frame.</param>
 		/// <param name="blocks">Count of blocks.</param>
-		/// <param name="reminder">Reminder.</param>
-		public void Assign(byte[] frame, uint blocks, int reminder = 0)
+		/// <param name="remainder">Remainder.</param>
+		public void Assign(byte[] frame, uint blocks, int remainder = 0)
 		{
 			if (blocks == 0 || frame == null)
 			{
 				throw new ArgumentNullException();
 			}
 
-			Initialize(frame, blocks, reminder);
+			Initialize(frame, blocks, remainder);
 			Start();
 		}
 
@@ -275,16 +275,16 @@ namespace PureAudioPlayer.Ape
 		/// </summary>
 		/// <param name="frame">Input packed frame.</param>
 		/// <param name="blocks">Count of blocks.</param>
-		/// <param name="reminder">Reminder.</param>
+		/// <param name="remainder">Remainder.</param>
 		/// <returns>Unpacked frame.</returns>
-		public byte[] Decode(byte[] frame, uint blocks, int reminder = 0)
+		public byte[] Decode(byte[] frame, uint blocks, int remainder = 0)
 		{
 			if (blocks == 0)
 			{
 				return null;
 			}
 
-			Initialize(frame, blocks, reminder);
+			Initialize(frame, blocks, remainder);
 			Start();
 
 			Decode(blocks);
@@ -375,8 +375,8 @@ namespace PureAudioPlayer.Ape
 		/// </summary>
 		/// <param name="frame">Input packed frame.</param>
 		/// <param name="blocks">Count of blocks.</param>
-		/// <param name="reminder">Reminder.</param>
-		private void Initialize(byte[] frame, uint blocks, int reminder = 0)
+		/// <param name="remainder">Remainder.</param>
+		private void Initialize(byte[] frame, uint blocks, int remainder = 0)
 		{
 			// Initialize buffer.
 			var bufferSize = blocks * _blockAlign;
@@ -389,7 +389,7 @@ namespace PureAudioPlayer.Ape
 			_currentBlock = 0;
 
 			// Initialize bit processor for decode.
-			_spUnBitArray.Assign(frame, reminder);
+			_spUnBitArray.Assign(frame, remainder);
 
 			// Create predictor, BitArray states.
 			if (_initialized)
@@ -400,7 +400,7 @@ namespace PureAudioPlayer.Ape
 			_initialized = true;
 			_interimMode = false;
 
-			_aryPredictor = new IPedictorDecompress[_channels];
+			_aryPredictor = new IPredictorDecompress[_channels];
 			_aryBitArrayStates = new ApeUnBitArray.State[_channels];
 
 			for (var i = 0; i < _channels; i++)
@@ -481,7 +481,7 @@ namespace PureAudioPlayer.Ape
 						dataX[channel] = _aryPredictor[channel].Decompress(_spUnBitArray.DecodeValueRange(ref _aryBitArrayStates[channel]), 0);
 					}
 
-					Uprepare(currentFrameBlock, dataX);
+					Unprepare(currentFrameBlock, dataX);
 					currentFrameBlock++;
 				}
 			}
@@ -494,7 +494,7 @@ namespace PureAudioPlayer.Ape
 					{
 						while (currentFrameBlock < blocks)
 						{
-							Uprepare(currentFrameBlock, new[] { 0, 0 });
+							Unprepare(currentFrameBlock, new[] { 0, 0 });
 							currentFrameBlock++;
 						}
 					}
@@ -509,7 +509,7 @@ namespace PureAudioPlayer.Ape
 								0
 							};
 
-							Uprepare(currentFrameBlock, dataX);
+							Unprepare(currentFrameBlock, dataX);
 							currentFrameBlock++;
 						}
 					}
@@ -518,13 +518,13 @@ namespace PureAudioPlayer.Ape
 						// STANDARD STEREO
 						while (currentFrameBlock < blocks)
 						{
-							var ladvance = _spUnBitArray.DecodeValueRange(ref _aryBitArrayStates[1]);
-							var radvance = _spUnBitArray.DecodeValueRange(ref _aryBitArrayStates[0]);
+							var residualY = _spUnBitArray.DecodeValueRange(ref _aryBitArrayStates[1]);
+							var residualX = _spUnBitArray.DecodeValueRange(ref _aryBitArrayStates[0]);
 
-							var Y = _aryPredictor[1].Decompress(ladvance, _lastX);
-							_lastX = _aryPredictor[0].Decompress(radvance, Y);
+							var Y = _aryPredictor[1].Decompress(residualY, _lastX);
+							_lastX = _aryPredictor[0].Decompress(residualX, Y);
 
-							Uprepare(currentFrameBlock, new[] { _lastX, Y });
+							Unprepare(currentFrameBlock, new[] { _lastX, Y });
 							currentFrameBlock++;
 						}
 					}
@@ -537,7 +537,7 @@ namespace PureAudioPlayer.Ape
 						{
 							while (currentFrameBlock < blocks)
 							{
-								Uprepare(currentFrameBlock, new[] { 0, 0 });
+								Unprepare(currentFrameBlock, new[] { 0, 0 });
 								currentFrameBlock++;
 							}
 						}
@@ -552,7 +552,7 @@ namespace PureAudioPlayer.Ape
 									0
 								};
 
-								Uprepare(currentFrameBlock, dataX);
+								Unprepare(currentFrameBlock, dataX);
 								currentFrameBlock++;
 							}
 						}
@@ -580,11 +580,11 @@ namespace PureAudioPlayer.Ape
 		}
 
 		/// <summary>
-		/// Uprepare frame block.
+		/// Unprepare frame block.
 		/// </summary>
 		/// <param name="block">Current block in buffer.</param>
 		/// <param name="data">Data block.</param>
-		private unsafe void Uprepare(uint block, int[] data)
+		private unsafe void Unprepare(uint block, int[] data)
 		{
 			fixed (byte* pBuffer = _buffer)
 			{

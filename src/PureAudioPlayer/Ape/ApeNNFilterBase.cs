@@ -157,7 +157,7 @@ namespace PureAudioPlayer.Ape
 
 		#endregion
 
-		#region IDataFilter Members
+		#region IDisposable Members
 
 		/// <summary>
 		/// Dispose.

@@ -71,11 +71,11 @@ namespace PureAudioPlayer.Ape
 		/// Assign frame.
 		/// </summary>
 		/// <param name="frame">Frame data from a word boundary.</param>
-		/// <param name="reminder">Bytes before the frame start.</param>
-		public void Assign(byte[] frame, int reminder)
+		/// <param name="remainder">Bytes before the frame start.</param>
+		public void Assign(byte[] frame, int remainder)
 		{
 			_frame = frame;
-			_bitIndex = reminder * 8;
+			_bitIndex = remainder * 8;
 		}
 
 		/// <summary>

@@ -7,7 +7,7 @@ namespace PureAudioPlayer.Ape
 	/// Base prediction class for APE.
 	/// </summary>
 	/// <typeparam name="TOut">Output type.</typeparam>
-	internal abstract class PredictorDecompress3950toCurrentBase<TOut> : IPedictorDecompress where TOut : struct
+	internal abstract class PredictorDecompress3950toCurrentBase<TOut> : IPredictorDecompress where TOut : struct
 	{
 		#region ACount/BCount/Window.
 
@@ -22,7 +22,7 @@ namespace PureAudioPlayer.Ape
 		protected const int BCount = 5;
 
 		/// <summary>
-		/// Window BCount.
+		/// Window count.
 		/// </summary>
 		protected const int WindowCount = 256;
 
@@ -283,7 +283,7 @@ namespace PureAudioPlayer.Ape
 		}
 		#endregion
 
-		#region IPedictorDecompress Members
+		#region IPredictorDecompress Members
 
 		/// <summary>
 		/// Dispose.

@@ -74,7 +74,6 @@ namespace PureAudioPlayer.Ape
 			*(_rbPredictionA.Current - 1) = *_rbPredictionA.Current - *(_rbPredictionA.Current - 1);
 
 			// Naming.
-			var predictionA1 = *_rbPredictionA.Current;
 			var predictionA2 = *(_rbPredictionA.Current - 1);
 
 			// Decode B.
@@ -96,7 +95,7 @@ namespace PureAudioPlayer.Ape
 					(*(_rbPredictionB.Current - 4) * _aryMB4);
 
 				// Build.
-				output = (int)(currentA + ((temp1 + (temp2 >> 1)) >> 10));
+				output = currentA + ((temp1 + (temp2 >> 1)) >> 10);
 			}
 			else
 			{
@@ -110,7 +109,7 @@ namespace PureAudioPlayer.Ape
 				// Build.
 				if (_interimMode)
 				{
-					output = (int)(currentA + (int)((temp1 + (temp2 >> 1)) >> 10));
+					output = currentA + (int)((temp1 + (temp2 >> 1)) >> 10);
 				}
 				else
 				{

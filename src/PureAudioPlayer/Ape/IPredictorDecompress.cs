@@ -5,7 +5,7 @@ namespace PureAudioPlayer.Ape
 	/// <summary>
 	/// Predictor of one channel for APE.
 	/// </summary>
-	internal interface IPedictorDecompress : IDisposable
+	internal interface IPredictorDecompress : IDisposable
 	{
 		/// <summary>
 		/// Decompress one value.

@@ -30,12 +30,12 @@ namespace System.Linq {
         }
 
 
-        public static bool MoveToFirst<T>(this T[] mos, Predicate<T> match) {
-            if (mos.Length == 0) {
+        public static bool MoveToFirst<T>(this T[] array, Predicate<T> match) {
+            if (array.Length == 0) {
                 return false;
             }
 
-            int index = Array.FindIndex(mos, match);
+            int index = Array.FindIndex(array, match);
             if (index == -1) {
                 return false;
             }
@@ -43,9 +43,9 @@ namespace System.Linq {
                 return true;
             }
 
-            T tmp = mos[index];
-            Array.Copy(mos, 0, mos, 1, index);
-            mos[0] = tmp;
+            T tmp = array[index];
+            Array.Copy(array, 0, array, 1, index);
+            array[0] = tmp;
             return true;
         }
     }

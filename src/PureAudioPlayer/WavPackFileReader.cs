@@ -38,7 +38,7 @@ namespace PureAudioPlayer
 			_stream = stream;
 			_reader = new BinaryReader(stream);
 
-			var idv3 = Id3v2Tag.ReadTag(stream);
+			var id3v2 = Id3v2Tag.ReadTag(stream);
 
 			_wpc = WavPackUtils.WavpackOpenFileInput(_reader, 8u);
 			string error = WavPackUtils.WavpackGetErrorMessage(_wpc);
@@ -60,7 +60,7 @@ namespace PureAudioPlayer
 			}
 			else
 			{
-				_sourceWaveFormat = WaveFormat.CreateCustomFormat(_isDsd? (WaveFormatEncoding)0xFFFA : WaveFormatEncoding.Pcm,
+				_sourceWaveFormat = WaveFormat.CreateCustomFormat(_isDsd? WaveFormatEncoding.DSD : WaveFormatEncoding.Pcm,
 																  sampleRate, _channelCount, sampleRate * _channelCount * bitPerSample / 8,
 																  _channelCount * _byteps, bitPerSample);
 			}
@@ -68,7 +68,7 @@ namespace PureAudioPlayer
 			_channelCount = WavPackUtils.WavpackGetReducedChannels(_wpc);
 			if(_isDsd)
 			{
-				_waveFormat = WaveFormat.CreateCustomFormat((WaveFormatEncoding)0xFFFA, sampleRate, _channelCount, sampleRate * _channelCount * bitPerSample / 8,
+				_waveFormat = WaveFormat.CreateCustomFormat(WaveFormatEncoding.DSD, sampleRate, _channelCount, sampleRate * _channelCount * bitPerSample / 8,
 														    _channelCount * _byteps, bitPerSample);
 			}
 			else
@@ -80,8 +80,6 @@ namespace PureAudioPlayer
 
 			_blockAlign = _byteps * _channelCount;
 			_length = WavPackUtils.WavpackGetNumSamples(_wpc, false) * _blockAlign;
-
-			WavPackUtils.WavpackGetHeader(_wpc);
 
 			_dataSize = stream.Length;
 			if(WavPackUtils.WavpackLossy(_wpc))
@@ -97,17 +95,17 @@ namespace PureAudioPlayer
 			if(apeTag != null)
 			{
 				apeTag.Convert(out _fileInfo, out _trackInfo, out _trackCount, out _cue);
-				_dataSize -= apeTag.Lenght;
+				_dataSize -= apeTag.Length;
 			}
-			if(idv3 != null)
+			if(id3v2 != null)
 			{
 				if(apeTag == null)
 				{
-					ID3Info tag = new ID3v2Parser(idv3.TagData, idv3.Version[0]).ParseTag();
+					ID3Info tag = new ID3v2Parser(id3v2.TagData, id3v2.Version[0]).ParseTag();
 					if(tag != null)
 						tag.Convert(out _fileInfo, out _trackInfo, out _trackCount);
 				}
-				_dataSize -= idv3.Length;
+				_dataSize -= id3v2.Length;
 			}
 			stream.Position = savedPosition;
 		}

@@ -14,7 +14,7 @@ namespace PureAudioPlayer.Tag
 		private const int HeaderSize = 32;
 
 		public Dictionary<string, string> Data { get; private set; }
-		public int Lenght { get; private set; }
+		public int Length { get; private set; }
 
 		public ApeTag()
 		{
@@ -47,7 +47,7 @@ namespace PureAudioPlayer.Tag
 							stream.Position -= tagSize;
 
 						// tag items
-						for(int i = 0; i < (long)tagItemCount && stream.Position - tagStart < tagSize; i++)
+						for(int i = 0; i < tagItemCount && stream.Position - tagStart < tagSize; i++)
 						{
 							uint tagItemLen = reader.ReadUInt32();
 							uint tagItemFlags = reader.ReadUInt32();
@@ -74,7 +74,7 @@ namespace PureAudioPlayer.Tag
 								}
 							}
 						}
-						Lenght = HeaderStart + HeaderSize + (int)tagSize;
+						Length = HeaderStart + HeaderSize + (int)tagSize;
 
 						// Header or Footer
 						reader.SkipBytes(HeaderSize);

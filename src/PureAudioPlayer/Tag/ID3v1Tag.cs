@@ -19,10 +19,10 @@ namespace PureAudioPlayer.Tag
 				if(tag == "TAG")
 				{
 					// Use system default ANSI code page.
-					Encoding _iso = Encoding.ASCII;
+					Encoding encoding = Encoding.ASCII;
 					try
 					{
-						_iso = Encoding.GetEncoding(CultureInfo.CurrentUICulture.TextInfo.ANSICodePage);
+						encoding = Encoding.GetEncoding(CultureInfo.CurrentUICulture.TextInfo.ANSICodePage);
 					}
 					catch
 					{
@@ -30,13 +30,13 @@ namespace PureAudioPlayer.Tag
 					// ID3v1 detected
 					ID3Info tagInfo = new ID3Info();
 					byte[] bytes = reader.ReadBytes(30);
-					tagInfo.Title = _iso.GetString(bytes)?.Trim('\0');
+					tagInfo.Title = encoding.GetString(bytes)?.Trim('\0');
 					bytes = reader.ReadBytes(30);
-					tagInfo.Artist = _iso.GetString(bytes)?.Trim('\0');
+					tagInfo.Artist = encoding.GetString(bytes)?.Trim('\0');
 					bytes = reader.ReadBytes(30);
-					tagInfo.Album = _iso.GetString(bytes)?.Trim('\0');
+					tagInfo.Album = encoding.GetString(bytes)?.Trim('\0');
 					bytes = reader.ReadBytes(4);
-					Int16.TryParse(_iso.GetString(bytes), out tagInfo.Year);
+					Int16.TryParse(encoding.GetString(bytes), out tagInfo.Year);
 					bytes = reader.ReadBytes(30);
 					// ID3v1.1
 					if(bytes[28] == 0 && bytes[29] > 0)

@@ -137,10 +137,10 @@ namespace PureAudioPlayer.Console
       get { return _disabled != eType.None ? _disabled.ToString() : null; }
       set
       {
-        foreach (var flag in Enum.GetValues(typeof(eType)).OfType<eType>())
-          if (string.Compare(value, flag.ToString(), true) == 0)
+        foreach (var type in Enum.GetValues(typeof(eType)).OfType<eType>())
+          if (string.Compare(value, type.ToString(), true) == 0)
           {
-            _disabled = flag;
+            _disabled = type;
             break;
           }
       }

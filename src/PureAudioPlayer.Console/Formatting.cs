@@ -7,7 +7,7 @@ namespace PureAudioPlayer.Console
   static class Formatting
   {
     public const string TitleSeparator = " | ";
-    public const string TitleDevider = "/";
+    public const string TitleDivider = "/";
 
     internal static string FormatTime(TimeSpan ts)
     {
@@ -59,7 +59,7 @@ namespace PureAudioPlayer.Console
             if (tag.Year > 0)
               title += tag.Year;
             if (tag.Year != tag.YearPublish && tag.YearPublish > 0)
-              title += (tag.Year > 0 ? TitleDevider : string.Empty) + tag.YearPublish;
+              title += (tag.Year > 0 ? TitleDivider : string.Empty) + tag.YearPublish;
             title += TitleSeparator;
           }
 

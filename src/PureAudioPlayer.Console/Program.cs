@@ -16,7 +16,7 @@ namespace PureAudioPlayer.Console
 {
     internal class Program
     {
-        private static readonly ConsoleKey[] KnowKeys = new ConsoleKey[]
+        private static readonly ConsoleKey[] KnownKeys = new ConsoleKey[]
         {
             ConsoleKey.Backspace, ConsoleKey.Enter,
             ConsoleKey.DownArrow, ConsoleKey.UpArrow,
@@ -70,7 +70,7 @@ namespace PureAudioPlayer.Console
             _consoleCtrlEventHandler += ConsoleCtrlEvent_Handler;
             SetConsoleCtrlHandler(_consoleCtrlEventHandler, true);
 
-            if (args.Length != 0 && Commands.IsCommand(args[0], "uninstall"))
+            if (args.Length != 0 && Commands.IsCommand(args[0], Commands.Uninstall))
             {
                 if (Association.IsAdmin)
                 {
@@ -115,7 +115,7 @@ namespace PureAudioPlayer.Console
             if (!SingleInstance.IsSingle("Pure Audio Player"))
             {
                 Pipe.eCommand command = Pipe.eCommand.Play;
-                if (args.Length >= 2 && Commands.IsCommand(args[0], Pipe.eCommand.Add.ToString()))
+                if (args.Length >= 2 && Commands.IsCommand(args[0], Commands.Add))
                 {
                     command = Pipe.eCommand.Add;
                     args = args.Skip(1).ToArray();
@@ -517,7 +517,7 @@ namespace PureAudioPlayer.Console
                                     WriteProgress(provider.Current, ref time, ref prevWidth, ref prevSeconds, ref prevTrack, ref prevSeek, windowWidth, config, filename, filesIndex + 1, files.Count, idx => files[idx], provider);
                                 }
 
-                                if (player.PlaybackState == PlaybackState.Stopped || (key != null && KnowKeys.Any(p => p == key)))
+                                if (player.PlaybackState == PlaybackState.Stopped || (key != null && KnownKeys.Any(p => p == key)))
                                     break;
 
                             } while (!_newfiles);
@@ -609,7 +609,7 @@ namespace PureAudioPlayer.Console
             var @is = "=>";
             var sDevice = sr.Encoding.ToString() + (sr.Encoding != dr.Encoding ? @is + dr.Encoding.ToString() : string.Empty) + " " + sr.BitsPerSample.ToString() + (sr.BitsPerSample != dr.BitsPerSample ? @is + dr.BitsPerSample.ToString() : string.Empty) + (dp != dt ? $"({dp})" : string.Empty) + $" bit | {sr.Channels}" + (sr.Channels != dr.Channels ? @is + dr.Channels.ToString() : string.Empty) + $" x {sr.SampleRate}" + (sr.SampleRate != dr.SampleRate ? @is + dr.SampleRate.ToString() : string.Empty) + " Hz";
 
-            if (file.WaveFormat.BitsPerSample > dr.BitsPerSample || (((file.WaveFormat.SampleRate != dr.SampleRate || file.WaveFormat.Encoding != dr.Encoding || file.SourceWaveFormat.Encoding != dr.Encoding) && !(file.WaveFormat.Encoding == (WaveFormatEncoding)65530 && dr.Encoding == (WaveFormatEncoding)65531))))
+            if (file.WaveFormat.BitsPerSample > dr.BitsPerSample || (((file.WaveFormat.SampleRate != dr.SampleRate || file.WaveFormat.Encoding != dr.Encoding || file.SourceWaveFormat.Encoding != dr.Encoding) && !(file.WaveFormat.Encoding == WaveFormatEncoding.DSD && dr.Encoding == WaveFormatEncoding.DoP))))
                 pure = false;
 
             bool resampler = false;

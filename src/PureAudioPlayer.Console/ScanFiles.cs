@@ -9,7 +9,7 @@ namespace PureAudioPlayer.Console
     internal static class ScanFiles
     {
         public static readonly char[]  TrimChars = new[]{'"',' '};
-        private static readonly Regex NuberRegex = new Regex("^(?<letter>[A-Z])?(?<number>\\d+)", RegexOptions.Compiled);
+        private static readonly Regex NumberRegex = new Regex("^(?<letter>[A-Z])?(?<number>\\d+)", RegexOptions.Compiled);
         internal static ScanInfo Get(string[] arguments, bool? shuffle = null)
         {
             var ret = new ScanInfo();
@@ -20,12 +20,12 @@ namespace PureAudioPlayer.Console
             else if (arguments.Length == 2)
             {
                 var command = arguments[0].Trim(TrimChars);
-                if (String.Compare(command, "shuffle", StringComparison.OrdinalIgnoreCase) == 0)
+                if (String.Compare(command, Commands.Shuffle, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     ret.Shuffle = true;
                     ret.Directory = arguments[1];
                 }
-                else if (String.Compare(command, "add", StringComparison.OrdinalIgnoreCase) == 0)
+                else if (String.Compare(command, Commands.Add, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     ret.Directory = arguments[1];
                 }
@@ -68,7 +68,7 @@ namespace PureAudioPlayer.Console
                 {
                     var filename = System.IO.Path.GetFileNameWithoutExtension(f);
                     var ext = System.IO.Path.GetExtension(f);
-                    var match = NuberRegex.Match(filename);
+                    var match = NumberRegex.Match(filename);
                     return new {path =f,match,ext,filename};
                 })
                     .OrderBy(p => Path.GetDirectoryName(p.path))

@@ -654,7 +654,7 @@ namespace PureAudioPlayer
                                 }
                         }
 
-                        var f = (byte)(_isDSD ? 0x69 : 0);
+                        var silence = (byte)(_isDSD ? 0x69 : 0);
                         var end = offset + count;
                         var i = 0;
                         for(var pos = offset; pos < offset + count; pos += i)
@@ -662,7 +662,7 @@ namespace PureAudioPlayer
                                 i = Math.Min(end - pos, 16);
                                 for(var j = 0; j < i; j++)
                                 {
-                                        buffer[pos + j] = f;
+                                        buffer[pos + j] = silence;
                                 }
                         }
 

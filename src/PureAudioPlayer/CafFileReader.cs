@@ -19,7 +19,7 @@ namespace PureAudioPlayer
                 private long _length;
                 private          long                        _position;
                 private readonly int                         _bytesPerChannel;
-                private readonly bool                        _littleEndean;
+                private readonly bool                        _littleEndian;
                 private int                                  _packet;
                 private readonly Packet[]                    _packets;
                 private readonly AlacDecoder                 _alacDecoder;
@@ -91,7 +91,7 @@ namespace PureAudioPlayer
                                                         _waveFormat       = _sourceWaveFormat = WaveFormat.CreateCustomFormat(waveFormatEncoding, sampleRate, channels, sampleRate * (int)bytesPerPacket, (int)bytesPerPacket, bitsPerChannel);
                                                         _bytesPerChannel  = _waveFormat.BlockAlign / _waveFormat.Channels;
 
-                                                        _littleEndean = (formatFlags & 2) != 0;
+                                                        _littleEndian = (formatFlags & 2) != 0;
                                                 }
                                                 else
                                                 {
@@ -232,18 +232,18 @@ namespace PureAudioPlayer
 
                                         for(var i = forward ? _packet : Math.Min(_packet, _packets.Length - 1);  forward ? i < _packets.Length : i >= 0;  i += forward ? 1 : -1)
                                         {
-                                                var position = _packets[i];
-                                                if(forward && position.FramesOffset < value)
+                                                var packet = _packets[i];
+                                                if(forward && packet.FramesOffset < value)
                                                 {
                                                         continue;
                                                 }
-                                                if(!forward && position.FramesOffset > value)
+                                                if(!forward && packet.FramesOffset > value)
                                                 {
                                                         continue;
                                                 }
 
                                                 _packet  = i;
-                                                _position = position.FramesOffset * _waveFormat.BlockAlign;
+                                                _position = packet.FramesOffset * _waveFormat.BlockAlign;
 
                                                 ClearOverflow();
 
@@ -302,7 +302,7 @@ namespace PureAudioPlayer
 
                         while(read < count && _position < _length)
                         {
-                                if(_littleEndean)
+                                if(_littleEndian)
                                 {
                                         var bytes = _stream.Read(buffer, offset + read, count - read);
                                         if(bytes == 0)

@@ -74,13 +74,13 @@ namespace PureAudioPlayer
             var trimLineChars = new[] { ' ', '\t', '\r', '\n' };
             var charsQ = new[] { '"', ' ' };
 
-            var lin = lines.Select(p => p.Trim(trimLineChars)).ToArray();
+            var trimmedLines = lines.Select(p => p.Trim(trimLineChars)).ToArray();
 
             CueFile file = null;
-            CueTrackInfo tr = null, previousTrack = null;
+            CueTrackInfo track = null, previousTrack = null;
 
             var skip = true;
-            foreach (var line in lin)
+            foreach (var line in trimmedLines)
             {
                 var sp = line.IndexOf(' ');
 
@@ -122,19 +122,19 @@ namespace PureAudioPlayer
                 switch (line.Substring(0, sp))
                 {
                     case "TRACK":
-                        previousTrack = tr;
-                        tr = new CueTrackInfo();
-                        tr.Number = Convert.ToByte(SubstringTillLastSpace(line, 6));
-                        tr.Performer = _fileInfo.Artist;
-                        file.Tracks.Add(tr);
+                        previousTrack = track;
+                        track = new CueTrackInfo();
+                        track.Number = Convert.ToByte(SubstringTillLastSpace(line, 6));
+                        track.Performer = _fileInfo.Artist;
+                        file.Tracks.Add(track);
                         break;
 
                     case "TITLE":
-                        tr.Title = line.Substring(6).Trim(charsQ).Replace("''", "\"");
+                        track.Title = line.Substring(6).Trim(charsQ).Replace("''", "\"");
                         break;
 
                     case "PERFORMER":
-                        tr.Performer = line.Substring(10).Trim(charsQ).Replace("''", "\"");
+                        track.Performer = line.Substring(10).Trim(charsQ).Replace("''", "\"");
                         break;
 
                     case "INDEX":
@@ -144,10 +144,10 @@ namespace PureAudioPlayer
                             var m = Convert.ToInt32(start.Substring(0, 2));
                             var s = Convert.ToInt32(start.Substring(3, 2));
                             var f = Convert.ToInt32(start.Substring(6));
-                            tr.Start = new TimeSpan(0, 0, m, s, f * 1000 / 75);
+                            track.Start = new TimeSpan(0, 0, m, s, f * 1000 / 75);
                             if (previousTrack != null)
                             {
-                                previousTrack.Length = tr.Start - previousTrack.Start;
+                                previousTrack.Length = track.Start - previousTrack.Start;
                             }
                         }
 
@@ -157,13 +157,13 @@ namespace PureAudioPlayer
 
             if (previousTrack != null)
             {
-                tr.Length = total - tr.Start;
+                track.Length = total - track.Start;
             }
             else
             {
-                if (tr != null)
+                if (track != null)
                 {
-                    tr.Length = total;
+                    track.Length = total;
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace PureAudioPlayer
             if (_vorbis != null && _vorbis.Comments.Count > 0)
             {
                 FileInfo info = new FileInfo();
-                string tmp;
+                string date;
 
                 string keyForDate = null;
 
@@ -30,12 +30,12 @@ namespace PureAudioPlayer
 
                 if (keyForDate != null)
                 {
-                    tmp = _vorbis.Comments[keyForDate];
-                    if (tmp != null
-                        && tmp.Length >= 4
-                        && !short.TryParse(tmp.Substring(0, 4), out info.Year))
+                    date = _vorbis.Comments[keyForDate];
+                    if (date != null
+                        && date.Length >= 4
+                        && !short.TryParse(date.Substring(0, 4), out info.Year))
                     {
-                        short.TryParse(tmp.Substring(tmp.Length - 4, 4), out info.Year);
+                        short.TryParse(date.Substring(date.Length - 4, 4), out info.Year);
                     }
                 }
 

@@ -10,7 +10,7 @@ namespace PureAudioPlayer
         private readonly Action<AudioFileReader> _after;
         private volatile AudioFileReader _current; 
         private volatile Task<AudioFileReader> _next;
-        private volatile byte[] _readedBytes;
+        private volatile byte[] _preReadBytes;
         
         public GaplessWaveProvider(string filename, Action<AudioFileReader, AudioFileReader> before, Action<AudioFileReader> after)
             : this(new AudioFileReader(filename), before, after)
@@ -39,16 +39,16 @@ namespace PureAudioPlayer
         {
             lock (_lock)
             {
-                _readedBytes = null;
+                _preReadBytes = null;
                 _next = Task.Run( () => 
                 {
                     try
                     {
-                        var tmp = new AudioFileReader(filename);
-                        var rb = new byte[tmp.WaveFormat.BlockAlign];
-                        tmp.Read(rb, 0, rb.Length);
-                        _readedBytes = rb;
-                        return tmp;
+                        var reader = new AudioFileReader(filename);
+                        var block = new byte[reader.WaveFormat.BlockAlign];
+                        reader.Read(block, 0, block.Length);
+                        _preReadBytes = block;
+                        return reader;
                     }
                     catch
                     {
@@ -70,9 +70,9 @@ namespace PureAudioPlayer
 
         public int Read(byte[] buffer, int offset, int count)
         {
-            var current = _current.Read(buffer, offset, count);
+            var read = _current.Read(buffer, offset, count);
 
-            if (current < count)
+            if (read < count)
             {
                 lock (_lock)
                 {
@@ -82,8 +82,8 @@ namespace PureAudioPlayer
                     {
                         _before?.Invoke(_current, next);
 
-                        var tmpo = _current;
-                        var tmpt = _next;
+                        var previous = _current;
+                        var nextTask = _next;
 
                         _current = next;
                         _next = null;
@@ -93,21 +93,21 @@ namespace PureAudioPlayer
                             Task.Run(() => { _after.Invoke(next); });
                         }
 
-                        tmpt.Dispose();
-                        tmpo.Dispose();
+                        nextTask.Dispose();
+                        previous.Dispose();
 
-                        Array.Copy(_readedBytes, 0, buffer, offset + current, _readedBytes.Length);
-                        current += _readedBytes.Length;
+                        Array.Copy(_preReadBytes, 0, buffer, offset + read, _preReadBytes.Length);
+                        read += _preReadBytes.Length;
 
-                        if (current < count)
+                        if (read < count)
                         {
-                            current += _current.Read(buffer, offset + current, count - current);
+                            read += _current.Read(buffer, offset + read, count - read);
                         }
                     }
                 }
             }
             
-            return current;
+            return read;
         }
 
         #region IDisposable Support

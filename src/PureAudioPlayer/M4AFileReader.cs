@@ -263,7 +263,7 @@ namespace PureAudioPlayer
                 _frameIndex = new Frame[_frameSizes.Length];
 
                 Frame frame = new Frame();
-                var size = 0;
+                var sizeIndex = 0;
                 var index = 0;
 
                 for (var i = (uint)1; i <= (uint)_chunkOffsets.Length; i++)
@@ -279,7 +279,7 @@ namespace PureAudioPlayer
                         if (--stts.Count <= 0 && sttsId < _sttss.Length)
                             stts = _sttss[sttsId++];
 
-                        var frameSize = _frameSizes[size++];
+                        var frameSize = _frameSizes[sizeIndex++];
                         frame.Size = (int)frameSize;
                         frame.Samples = (int)sample;
                         _frameIndex[index++] = frame;
@@ -327,19 +327,19 @@ namespace PureAudioPlayer
             {
                 var entryCount = reader.ReadUInt32R();
                 if (entryCount != 1) throw new Exception("Stsd many entities.");
-                var boxLength = reader.ReadUInt32R() - 8;
+                var boxLength = reader.ReadUInt32R() - HeaderSize;
                 var dataFormat = Encoding.UTF8.GetString(reader.ReadBytes(4));
                 _sourceInfo.Add("format", dataFormat.ToUpperInvariant());
                 reader.SkipBytes(6);
-                var channel = reader.ReadUInt16R();
+                var dataReferenceIndex = reader.ReadUInt16R();
                 reader.SkipBytes(8);
                 reader.ReadUInt16R();
                 reader.ReadUInt16R();
                 reader.SkipBytes(4);
                 reader.ReadUInt32R();
-                for (var i = channel; i > 0; i--)
+                for (var i = dataReferenceIndex; i > 0; i--)
                 {
-                    boxLength = reader.ReadUInt32R() - 8;
+                    boxLength = reader.ReadUInt32R() - HeaderSize;
                     dataFormat = Encoding.UTF8.GetString(reader.ReadBytes(4));
                     reader.SkipBytes(4);
                     boxLength -= 4;
@@ -463,7 +463,7 @@ namespace PureAudioPlayer
             string tag = null;
             while (reader.BaseStream.Position < length)
             {
-                var l = (int)reader.ReadUInt32R() - 8;
+                var l = (int)reader.ReadUInt32R() - HeaderSize;
                 var type = Encoding.Latin1.GetString(reader.ReadBytes(4));
                 switch (type)
                 {
@@ -473,10 +473,10 @@ namespace PureAudioPlayer
                         reader.BaseStream.Position += l;
                         break;
                     case "data":
-                        var data = reader.ReadUInt32R();
+                        var dataType = reader.ReadUInt32R();
                         reader.SkipBytes(4);
                         l -= 8;
-                        if (data == 0)// type data
+                        if (dataType == 0)// type data
                         {
                             var buf = reader.ReadBytes(l);
                             switch (tag)
@@ -497,7 +497,7 @@ namespace PureAudioPlayer
                                     break;
                             }
                         }
-                        else if (data == 1) // type text
+                        else if (dataType == 1) // type text
                         {
                             var text = Encoding.UTF8.GetString(reader.ReadBytes(l))?.Trim();
                             switch (tag)

@@ -22,7 +22,7 @@ namespace PureAudioPlayer
 
         private static WebClient WebClient(string userAgent = null)
         {
-            var w=new WebClient();
+            var client=new WebClient();
             if (userAgent != null)
             {
                 if (_variables == null)
@@ -30,9 +30,9 @@ namespace PureAudioPlayer
                         CultureInfo.CurrentCulture.ThreeLetterWindowsLanguageName,
                         Environment.OSVersion.VersionString,
                         IntPtr.Size == 8? "x64" : "x32");
-                w.Headers[HttpRequestHeader.UserAgent] = userAgent + " (" + _variables + ")";
+                client.Headers[HttpRequestHeader.UserAgent] = userAgent + " (" + _variables + ")";
             }
-            return w;
+            return client;
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace PureAudioPlayer
                     var zipPath = Path.Combine(startPath, "new.zip");
                     var directoryPath = Path.Combine(startPath, "old");
                     // нужно для надежности
-                    var surffixes = new Random().Next(1000).ToString();
+                    var suffix = new Random().Next(1000).ToString();
                     if (File.Exists(zipPath))
                     {
                         try
@@ -104,7 +104,7 @@ namespace PureAudioPlayer
                         }
                         catch
                         {
-                            File.Move(zipPath, zipPath + surffixes);
+                            File.Move(zipPath, zipPath + suffix);
                         } // если удалить не получается, то мы просто добавляем приписку
                     }
                     // скачиваем архив
@@ -117,7 +117,7 @@ namespace PureAudioPlayer
                         }
                         catch
                         {
-                            Directory.Move(directoryPath, directoryPath + surffixes);
+                            Directory.Move(directoryPath, directoryPath + suffix);
                         }
                     } // создаем директорию для старой версии
                     Directory.CreateDirectory(directoryPath);

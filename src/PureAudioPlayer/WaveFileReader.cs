@@ -23,8 +23,7 @@ namespace PureAudioPlayer
         /// <inheritdoc cref="IBytesPerSecond.SetBytesPerSecond" />
         public void SetBytesPerSecond(int bytesPerSecond)
         {
-            if (waveStream is IBytesPerSecond)
-                (waveStream as IBytesPerSecond)?.SetBytesPerSecond(bytesPerSecond);
+            waveStream.SetBytesPerSecond(bytesPerSecond);
         }
     }
 }

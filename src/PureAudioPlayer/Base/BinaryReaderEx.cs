@@ -72,7 +72,7 @@ namespace PureAudioPlayer.Base
             do
             {
                 currentByte = ReadByte();
-                result = (result << 7) | (currentByte & (UInt32)0x7F);
+                result = (result << 7) | (currentByte & 0x7F);
             } while ((currentByte & 0x80) > 0);
 
             return result;

@@ -105,9 +105,9 @@ namespace PureAudioPlayer.Dsd
 						_stream.Position += length - 4; //skip _ ('DST ' or 'DSD ')
 						break;
 					case "DSD ":
-						_length = (long)length;
+						_length = length;
 						_dataStartPosition = _stream.Position;
-						_stream.Position += (long)length;
+						_stream.Position += length;
 						_dataEndPosition = _stream.Position;
 						break;
 					case "DST ":
@@ -160,7 +160,7 @@ namespace PureAudioPlayer.Dsd
 					case "DIIN":
 						break;
 					default:
-						_stream.Position += (long)length + (length & 1); //even-sized
+						_stream.Position += length + (length & 1); //even-sized
 						break;
 				}
 			}
@@ -169,7 +169,7 @@ namespace PureAudioPlayer.Dsd
 				throw new Exception("SampleRate or ChannelCount is unknown!");
 				
 			int bitsInSample = 1;
-			_waveFormat = WaveFormat.CreateCustomFormat((WaveFormatEncoding)WaveFormatEncoding.DSD, sampleRate.Value, channelsCount.Value, sampleRate.Value * channelsCount.Value * bitsInSample / 8, channelsCount.Value * bitsInSample, bitsInSample);
+			_waveFormat = WaveFormat.CreateCustomFormat(WaveFormatEncoding.DSD, sampleRate.Value, channelsCount.Value, sampleRate.Value * channelsCount.Value * bitsInSample / 8, channelsCount.Value * bitsInSample, bitsInSample);
 
 			_stream.Position = _dataStartPosition;
 		}

@@ -404,29 +404,29 @@ namespace PureAudioPlayer.Dsd {
             cf.M = new int[NrOfFilters][];
 
             for (var f = 0; f < NrOfFilters; ++f) {
-                PredOrder[f] = (byte)(_reader.ReadBits(7) + 1);
+                PredOrder[f] = (byte)(_reader.ReadBits(Consts.SizeCodedPredOrder) + 1);
                 ICoefA[f] = new short[PredOrder[f]];
                 var reuseCoef = _reader.ReadBool();
                 if (!reuseCoef) {
                     cf.BestMethod[f] = -1;
                     for (var i = 0; i < PredOrder[f]; i++) {
-                        ICoefA[f][i] = (short)_reader.ReadBitsSigned(9);
+                        ICoefA[f][i] = (short)_reader.ReadBitsSigned(Consts.SizePredCoef);
                     }
 
                     continue;
                 }
 
-                var m = cf.BestMethod[f] = (int)_reader.ReadBits(2);
+                var m = cf.BestMethod[f] = (int)_reader.ReadBits(Consts.SizeRiceMethod);
                 if (cf.CPredOrder[m] >= PredOrder[f]) {
                     throw new Exception($"InvalidFilterCoding {cf.CPredOrder[m]} >= {PredOrder[f]}");
                 }
 
                 for (var i = 0; i < cf.CPredOrder[m]; i++) {
-                    ICoefA[f][i] = (short)_reader.ReadBitsSigned(9);
+                    ICoefA[f][i] = (short)_reader.ReadBitsSigned(Consts.SizePredCoef);
                 }
 
                 cf.M[f] = new int[3];
-                cf.M[f][m] = (int)_reader.ReadBits(3);
+                cf.M[f][m] = (int)_reader.ReadBits(Consts.SizeRiceM);
 
                 for (var i = cf.CPredOrder[m]; i < PredOrder[f]; i++) {
                     var tmp = 0;
@@ -462,7 +462,7 @@ namespace PureAudioPlayer.Dsd {
             cp.M = new int[NrOfPtables][];
 
             for (var t = 0; t < NrOfPtables; ++t) {
-                PtableLen[t] = (byte)(_reader.ReadBits(6) + 1);
+                PtableLen[t] = (byte)(_reader.ReadBits(Consts.AcHisBits) + 1);
                 if (PtableLen[t] <= 1) {
                     POne[t] = new short[] {
                         128
@@ -477,25 +477,25 @@ namespace PureAudioPlayer.Dsd {
                 if (!reuseProb) {
                     cp.BestMethod[t] = -1;
                     for (var i = 0; i < PtableLen[t]; i++) {
-                        POne[t][i] = (short)(_reader.ReadBits(7) + 1);
+                        POne[t][i] = (short)(_reader.ReadBits(Consts.AcBits1) + 1);
                     }
                     continue;
                 }
 
-                var c = cp.BestMethod[t] = (int)_reader.ReadBits(2);
+                var c = cp.BestMethod[t] = (int)_reader.ReadBits(Consts.SizeRiceMethod);
                 if (cp.CPredOrder[c] >= PtableLen[t]) {
                     throw new Exception($"InvalidPtableCoding {cp.CPredOrder[c]} >= {PtableLen[t]}");
                 }
 
                 for (var i = 0; i < cp.CPredOrder[c]; i++) {
-                    POne[t][i] = (short)(_reader.ReadBits(7) + 1);
+                    POne[t][i] = (short)(_reader.ReadBits(Consts.AcBits1) + 1);
                 }
 
                 cp.M[t] = new int[3];
-                cp.M[t][c] = (int)_reader.ReadBits(3);
+                cp.M[t][c] = (int)_reader.ReadBits(Consts.SizeRiceM);
 
                 for (var i = cp.CPredOrder[c]; i < PtableLen[t]; i++) {
-                    if (i < 0 || i > 64) {
+                    if (i < 0 || i > Consts.AcHisMax) {
                         throw new Exception($"InvalidPtableRange {i} [0 : {64}]");
                     }
 

@@ -1,3 +1,4 @@
+using NAudio.Wave;
 using PureAudioPlayer.Base;
 using System;
 using System.Text;
@@ -61,7 +62,7 @@ namespace PureAudioPlayer.Dsd
             reader.ReadUInt16R();
             var discID = Encoding.UTF8.GetString(reader.ReadBytes(16)).Replace("\0", "").Trim();
             reader.ReadBytes(16);
-            _date = new DateTime((int)reader.ReadUInt16R(), (int)reader.ReadByte(), (int)reader.ReadByte());
+            _date = new DateTime(reader.ReadUInt16R(), reader.ReadByte(), reader.ReadByte());
             reader.ReadBytes(4);
 
             if (reader.ReadByte() > 0)
@@ -79,10 +80,10 @@ namespace PureAudioPlayer.Dsd
 
             int sampleRate = 705600 * reader.ReadByte();
 
-            SacdIsoFrameFromat format = (SacdIsoFrameFromat)(reader.ReadByte() & 0xF);
-            _dst = SacdIsoFrameFromat.Dst == format;
+            SacdIsoFrameFormat format = (SacdIsoFrameFormat)(reader.ReadByte() & 0xF);
+            _dst = SacdIsoFrameFormat.Dst == format;
 
-            _blockDataSize = _blockSize - (SacdIsoFrameFromat.Dsd_3in16 == format ? 284 : SacdIsoFrameFromat.Dsd_3in14 == format ? 32 : 0);
+            _blockDataSize = _blockSize - (SacdIsoFrameFormat.Dsd_3in16 == format ? 284 : SacdIsoFrameFormat.Dsd_3in14 == format ? 32 : 0);
             reader.ReadBytes(10);
             byte channels = reader.ReadByte();
             var dstDataSize = 0;
@@ -93,7 +94,7 @@ namespace PureAudioPlayer.Dsd
 
                 _dstDecoder = new DstDecoder(channels, cr);
 
-                dstDataSize = 588 * (cr / 8) * channels;
+                dstDataSize = DstDecoder.PacketBitsPerChannel * (cr / 8) * channels;
                 _sourceInfo.Add("format", "DST");
             }
 
@@ -102,8 +103,8 @@ namespace PureAudioPlayer.Dsd
             byte seconds = reader.ReadByte();
             byte frames = reader.ReadByte();
             reader.ReadByte();
-            byte tracksCount1 = reader.ReadByte();
-            byte tracksCount2 = reader.ReadByte();
+            byte trackOffset = reader.ReadByte();
+            byte trackCount = reader.ReadByte();
             reader.ReadBytes(2);
             uint startSector = reader.ReadUInt32R();
             uint endSector = reader.ReadUInt32R();
@@ -121,16 +122,16 @@ namespace PureAudioPlayer.Dsd
 
             int bitsPerSample = 1;
 
-            _waveFormat = NAudio.Wave.WaveFormat.CreateCustomFormat((NAudio.Wave.WaveFormatEncoding)DsdLsbEncoding, sampleRate, (int)channels, sampleRate * channels * bitsPerSample / 8, channels * bitsPerSample, bitsPerSample);
+            _waveFormat = NAudio.Wave.WaveFormat.CreateCustomFormat(NAudio.Wave.WaveFormatEncoding.DSD, sampleRate, channels, sampleRate * channels * bitsPerSample / 8, channels * bitsPerSample, bitsPerSample);
 
             _secondsSpeed = _waveFormat.AverageBytesPerSecond;
             _framesSpeed = _waveFormat.AverageBytesPerSecond / 75;
 
-            ReadTracksPosition1(area1Start + (uint)1, tracksCount2);
-            ReadTracksPosition2(area1Start + (uint)1 + (uint)1, tracksCount2);
+            ReadTracksPosition1(area1Start + 1, trackCount);
+            ReadTracksPosition2(area1Start + 2, trackCount);
 
             if (textTableSector > 0)
-                ReadTracksText(area1Start + textTableSector, tracksCount2);
+                ReadTracksText(area1Start + textTableSector, trackCount);
 
             if (indexTableSector > 0 && _dst)
                 ReadIndexTable(area1Start + indexTableSector, dstDataSize, startSector);
@@ -138,7 +139,7 @@ namespace PureAudioPlayer.Dsd
             _dataStartPosition = startSector * _blockSize + _blockStartOffset;
             _dataEndPosition = (endSector + 1) * _blockSize + _blockStartOffset;
 
-            if (0 == format)
+            if (SacdIsoFrameFormat.Dst == format)
                 _length = (long)(((decimal)(minutes * 60 + seconds) + (decimal)frames / 75) * sampleRate / 8 * channels);
             else
                 _length = (_dataEndPosition - _dataStartPosition) / _blockSize * _blockDataSize;
@@ -152,12 +153,12 @@ namespace PureAudioPlayer.Dsd
 
             if (discID != ualbum && (!String.IsNullOrWhiteSpace(discID) || !String.IsNullOrWhiteSpace(catalog)))
             {
-                var ucatalog = discID.Replace(" ", "");
-                var udiscid = catalog.Replace(" ", "");
+                var udiscid = discID.Replace(" ", "");
+                var ucatalog = catalog.Replace(" ", "");
                 var ukey = "Catalog number";
 
-                if (ucatalog == udiscid || ucatalog.StartsWith(udiscid) || udiscid.StartsWith(ucatalog))
-                    _sourceInfo.Add(ukey, udiscid.StartsWith(ucatalog) ? catalog : discID);
+                if (udiscid == ucatalog || udiscid.StartsWith(ucatalog) || ucatalog.StartsWith(udiscid))
+                    _sourceInfo.Add(ukey, ucatalog.StartsWith(udiscid) ? catalog : discID);
                 else
                 {
                     if (!String.IsNullOrWhiteSpace(discID))
@@ -215,7 +216,7 @@ namespace PureAudioPlayer.Dsd
                 throw new Exception("Can't read SACDTRL1!");
 
             if (_tracks == null)
-                _tracks = new Track[(Int32)count];
+                _tracks = new Track[count];
 
             for (int number = 0; number < count; number++)
             {
@@ -236,7 +237,7 @@ namespace PureAudioPlayer.Dsd
             var startPosition = _stream.Position;
 
             if (_tracks == null)
-                _tracks = new Track[(Int32)count];
+                _tracks = new Track[count];
 
             for (int number = 0; number < count; number++)
             {
@@ -298,22 +299,22 @@ namespace PureAudioPlayer.Dsd
                     }
 
                     _stream.Position = sector * _blockSize + startPosition + _blockStartOffset;
-                    UInt32 count1 = _reader.ReadUInt32();
+                    UInt32 textCount = _reader.ReadUInt32();
 
-                    while (count1-- > 0)
+                    while (textCount-- > 0)
                     {
                         var type = (SacdIsoTrackDataType)_reader.ReadByte();
                         Char[] chars = new Char[_blockSize >> 1];
-                        Int32 count2 = 0;
+                        Int32 length = 0;
                         Byte value;
 
-                        while (((value = _reader.ReadByte()) != 0) && count2 < chars.Length)
-                            chars[count2++] = (Char)value;
+                        while (((value = _reader.ReadByte()) != 0) && length < chars.Length)
+                            chars[length++] = (Char)value;
 
                         while (value == 0)
                             value = _reader.ReadByte();
                         _stream.Seek(-1, System.IO.SeekOrigin.Current);
-                        _tracks[i].Data.Add(type, new String(chars, 0, count2).Trim());
+                        _tracks[i].Data.Add(type, new String(chars, 0, length).Trim());
                     }
                 }
             }
@@ -334,7 +335,7 @@ namespace PureAudioPlayer.Dsd
                 throw new Exception("Can't read SACD_ACC!");
 
             ushort frameCount = _reader.ReadUInt16R();
-            byte frameDurationInMS = _reader.ReadByte();
+            byte stepSize = _reader.ReadByte();
             _reader.SkipBytes(5);
             _framesIndex = new FrameIndex[frameCount];
 
@@ -360,7 +361,7 @@ namespace PureAudioPlayer.Dsd
                     {
                         index.Block = ((UInt32)data[2] << 16 | (UInt32)data[3] << 8 | (UInt32)data[4]) - offset;
                         _framesIndex[i] = index;
-                        index.Offset += frameDurationInMS * frameSize;
+                        index.Offset += stepSize * frameSize;
                         break;
                     }
                 }
@@ -419,8 +420,8 @@ namespace PureAudioPlayer.Dsd
                     }
                     else if (_position > 0)
                     {
-                        long totalBlockes = (_stream.Position - _dataStartPosition) / _blockSize;
-                        block = value * totalBlockes / _position;
+                        long totalBlocks = (_stream.Position - _dataStartPosition) / _blockSize;
+                        block = value * totalBlocks / _position;
                         _position = value;
                     }
                 }
@@ -586,29 +587,29 @@ namespace PureAudioPlayer.Dsd
             var startSectorPosition = _stream.Position;
 
             var header = _reader.ReadByte();
-            Boolean utf8 = (header & 0x1) == 1;
-            Int32 startByte = (header >> 2) & 7;
+            Boolean dstEncoded = (header & 0x1) == 1;
+            Int32 frameInfoCount = (header >> 2) & 7;
             Int32 countOfPackets = (header >> 5) & 7;
 
             var newFramePackets = new Boolean[countOfPackets];
-            var packetInfo = new Int32[countOfPackets];
-            var packetInfo3 = new Int32[countOfPackets];
+            var packetDataTypes = new Int32[countOfPackets];
+            var packetLengths = new Int32[countOfPackets];
 
             for (int i = 0; i < countOfPackets; i++)
             {
                 var data = _reader.ReadBytes(2);
 
                 newFramePackets[i] = ((data[0] >> 7) & 1) == 1;
-                packetInfo[i] = (data[0] >> 3) & 7;
-                packetInfo3[i] = ((data[0] & 0x07) << 8) + data[1];
+                packetDataTypes[i] = (data[0] >> 3) & 7;
+                packetLengths[i] = ((data[0] & 0x07) << 8) + data[1];
             }
 
-            if (utf8)
+            if (dstEncoded)
             {
-                if (startByte > 1)
-                    _stream.Seek(4 * (startByte - 1), System.IO.SeekOrigin.Current);
+                if (frameInfoCount > 1)
+                    _stream.Seek(4 * (frameInfoCount - 1), System.IO.SeekOrigin.Current);
 
-                if (startByte > 0)
+                if (frameInfoCount > 0)
                 {
                     var data = _reader.ReadBytes(4);
                     Byte minutes = data[0];
@@ -618,14 +619,14 @@ namespace PureAudioPlayer.Dsd
                     _position = (minutes * 60 + seconds) * _secondsSpeed + frames * _framesSpeed;
                 }
             }
-            else if (startByte == 1)
+            else if (frameInfoCount == 1)
                 _stream.Seek(3, System.IO.SeekOrigin.Current);
 
             for (int i = 0; i < countOfPackets; i++)
             {
-                if (packetInfo[i] == 2)
+                if (packetDataTypes[i] == 2)
                 {
-                    var packetSize = packetInfo3[i];
+                    var packetSize = packetLengths[i];
                     var offset = _frame.Length;
 
                     if (newFramePackets[i])
@@ -651,7 +652,7 @@ namespace PureAudioPlayer.Dsd
                         _position += packetSize;
                 }
                 else
-                    _stream.Seek(packetInfo3[i], System.IO.SeekOrigin.Current);
+                    _stream.Seek(packetLengths[i], System.IO.SeekOrigin.Current);
             }
 
             var lastValidPosition = startSectorPosition + _blockSize;
@@ -670,9 +671,9 @@ namespace PureAudioPlayer.Dsd
             if (_stream == null || ((_stream.Position >= _dataEndPosition) && (!HasOverflow)))
                 return 0;
 
-            Int32 readed = WriteFromOverflow(buffer, offset, count);
+            Int32 read = WriteFromOverflow(buffer, offset, count);
 
-            while (readed < count)
+            while (read < count)
             {
                 if (_frames.Count > 0)
                 {
@@ -681,13 +682,13 @@ namespace PureAudioPlayer.Dsd
                     if (_dst)
                         frame = _dstDecoder.Decode(frame);
 
-                    readed += WriteWithOverflow(frame, buffer, offset + readed, count - readed);
+                    read += WriteWithOverflow(frame, buffer, offset + read, count - read);
                 }
                 else if (!ReadSector())
                     break;
             }
 
-            return readed;
+            return read;
         }
         #endregion
 
@@ -758,7 +759,6 @@ namespace PureAudioPlayer.Dsd
 
         #region ConstsAndStructures
         const int TocOffset = 510;
-        const int DsdLsbEncoding = 65530;
         #endregion
     }
 }

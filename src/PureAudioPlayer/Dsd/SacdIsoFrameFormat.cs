@@ -1,6 +1,6 @@
 namespace PureAudioPlayer.Dsd
 {
-    public enum SacdIsoFrameFromat
+    public enum SacdIsoFrameFormat
     {
         Dst = 0,
         Dsd_3in14 = 2,

@@ -27,7 +27,7 @@ namespace PureAudioPlayer.Tests
         }
 
         [Fact]
-        public void Job()
+        public void ReadsTagsAndCueDecodesAndSeeks()
         {
             var dir = Tool.TempDir();
             var cue = "FILE \"a.wav\" WAVE\n  TRACK 01 AUDIO\n    INDEX 01 00:00:00";

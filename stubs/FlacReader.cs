@@ -82,7 +82,7 @@ namespace NAudio.Flac
                     _bits = (int)Bits(5) + 1;
                     _total = (long)Bits(36);
                 }
-                if (type == 4)
+                if ((FlacMetaDataType)type == FlacMetaDataType.VORBIS_COMMENT)
                 {
                     var vorbis = new FlacMetadataVorbisComment { MetaDataType = FlacMetaDataType.VORBIS_COMMENT };
                     Text();

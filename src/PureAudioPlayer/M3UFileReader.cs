@@ -22,8 +22,8 @@ namespace PureAudioPlayer
 
         public M3UFileReader(string filename)
         {
-            var lst = new List<string>(100);
-            var c = new[] { '"', ' ' };
+            var files = new List<string>(100);
+            var trimChars = new[] { '"', ' ' };
 
             var trimLineChars = new[] { ' ', '\t', '\r', '\n' };
             var lines = File.ReadAllLines(filename)
@@ -42,7 +42,7 @@ namespace PureAudioPlayer
                 {
                     if (line.StartsWith("#PLAYLIST:", StringComparison.OrdinalIgnoreCase))
                     {
-                        _title = line.Substring(10).Trim(c);
+                        _title = line.Substring(10).Trim(trimChars);
                     }
 
                     continue;
@@ -51,11 +51,11 @@ namespace PureAudioPlayer
                 Uri uriResult;
                 if (Uri.TryCreate(line, UriKind.RelativeOrAbsolute, out uriResult))
                 {
-                    lst.Add(uriResult.IsAbsoluteUri ? line : Path.Combine(dirName, line));
+                    files.Add(uriResult.IsAbsoluteUri ? line : Path.Combine(dirName, line));
                 }
             }
 
-            _files = lst.ToArray();
+            _files = files.ToArray();
         }
 
         private static string[] Extensions = new[] { ".m3u", ".m3u8" };

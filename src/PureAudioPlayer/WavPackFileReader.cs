@@ -49,7 +49,7 @@ namespace PureAudioPlayer
 
 			_isDsd = (WavPackUtils.WavpackGetMode(_wpc) & 0x10000) > 0;
 
-			int bitPerSample = WavPackUtils.WavpackGetBitsPerSample(_wpc);
+			int bitsPerSample = WavPackUtils.WavpackGetBitsPerSample(_wpc);
 			_byteps = WavPackUtils.WavpackGetBytesPerSample(_wpc);
 			int sampleRate = (int)WavPackUtils.WavpackGetSampleRate(_wpc);
 			_channelCount = WavPackUtils.WavpackGetNumChannels(_wpc);
@@ -61,15 +61,15 @@ namespace PureAudioPlayer
 			else
 			{
 				_sourceWaveFormat = WaveFormat.CreateCustomFormat(_isDsd? WaveFormatEncoding.DSD : WaveFormatEncoding.Pcm,
-																  sampleRate, _channelCount, sampleRate * _channelCount * bitPerSample / 8,
-																  _channelCount * _byteps, bitPerSample);
+																  sampleRate, _channelCount, sampleRate * _channelCount * bitsPerSample / 8,
+																  _channelCount * _byteps, bitsPerSample);
 			}
 
 			_channelCount = WavPackUtils.WavpackGetReducedChannels(_wpc);
 			if(_isDsd)
 			{
-				_waveFormat = WaveFormat.CreateCustomFormat(WaveFormatEncoding.DSD, sampleRate, _channelCount, sampleRate * _channelCount * bitPerSample / 8,
-														    _channelCount * _byteps, bitPerSample);
+				_waveFormat = WaveFormat.CreateCustomFormat(WaveFormatEncoding.DSD, sampleRate, _channelCount, sampleRate * _channelCount * bitsPerSample / 8,
+														    _channelCount * _byteps, bitsPerSample);
 			}
 			else
 			{

@@ -102,7 +102,7 @@ namespace PureAudioPlayer.Dsd
 							_dstDecoder = new DstDecoder(channelsCount.Value, sampleRate.Value / 44100);
                             _sourceInfo.Add("format", "DST");
 						}
-						_stream.Position += length - 4; //skip _ ('DST ' or 'DSD ')
+						_stream.Position += length - 4; //skip the compression name
 						break;
 					case "DSD ":
 						_length = length;

@@ -451,7 +451,7 @@ namespace PureAudioPlayer.Dsd {
 
             NrOfHalfBits = new uint[_channels];
             for (var ch = 0; ch < _channels; ch++) {
-                NrOfHalfBits[ch] = (uint)PredOrder[FSeg.Table4Segment[ch][0]];
+                NrOfHalfBits[ch] = PredOrder[FSeg.Table4Segment[ch][0]];
             }
         }
 

@@ -203,7 +203,7 @@ namespace PureAudioPlayer.Dsd
                     while (((value = _reader.ReadByte()) != 0) && count < chars.Length)
                         chars[count++] = (Char)value;
 
-                    _texts.Add((SacdIsoText)((i < 8 ? 0 : 18) + i % 4 * 2 + i % 8 / 4), new String(chars, 0, count).Replace("SACD", String.Empty).Trim());
+                    _texts.Add((i < 8 ? SacdIsoText.AlbumTitle : SacdIsoText.DiskTitle) + i % 4 * 2 + i % 8 / 4, new String(chars, 0, count).Replace("SACD", String.Empty).Trim());
                 }
             }
         }
@@ -249,7 +249,7 @@ namespace PureAudioPlayer.Dsd
                 Byte seconds = data[1];
                 Byte frames = data[2];
 
-                _tracks[number].Start = new TimeSpan(minutes * 600000000L + seconds * 10000000L + (long)((ulong)frames * 10000000 / 75));
+                _tracks[number].Start = new TimeSpan(minutes * 600000000L + seconds * 10000000L + frames * 10000000L / 75);
                 _tracks[number].LengthPosition = (minutes * 60 + seconds) * _secondsSpeed + frames * _framesSpeed;
             }
 
@@ -262,7 +262,7 @@ namespace PureAudioPlayer.Dsd
                 Byte seconds = data[1];
                 Byte frames = data[2];
 
-                _tracks[number].Length = new TimeSpan(minutes * 600000000L + seconds * 10000000L + (long)((ulong)frames * 10000000 / 75));
+                _tracks[number].Length = new TimeSpan(minutes * 600000000L + seconds * 10000000L + frames * 10000000L / 75);
             }
         }
 
@@ -710,7 +710,7 @@ namespace PureAudioPlayer.Dsd
             get { return _sourceInfo; }
         }
 
-        #region Colections
+        #region Collections
 
         System.Collections.Generic.IDictionary<String, String> _sourceInfo = new System.Collections.Generic.Dictionary<string, string>(1);
         System.Collections.Generic.IDictionary<SacdIsoText, String> _texts = new System.Collections.Generic.Dictionary<SacdIsoText, string>(16);

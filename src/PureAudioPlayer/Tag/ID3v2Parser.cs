@@ -96,7 +96,7 @@ namespace PureAudioPlayer.Tag
 			ID3Info tag = new ID3Info();
 			foreach(var frame in Frames)
 			{
-				string time;
+				string year;
 				switch(frame.ID)
 				{
 				case "TIT2":
@@ -109,9 +109,9 @@ namespace PureAudioPlayer.Tag
 					tag.Album = frame.String?.Trim();
 					break;
 				case "TYER":
-					time = frame.String?.Trim();
-					if(!String.IsNullOrEmpty(time) && time.Length >= 4)
-						Int16.TryParse(time.Substring(0, 4), out tag.Year);
+					year = frame.String?.Trim();
+					if(!String.IsNullOrEmpty(year) && year.Length >= 4)
+						Int16.TryParse(year.Substring(0, 4), out tag.Year);
 					break;
 				case "TRCK":
 					string track = frame.String?.Trim(' ', '.');

@@ -23,11 +23,11 @@ namespace PureAudioPlayer.Tag
 					key = "YEAR";
 				if(key != null)
 				{
-					string time = apeTag.Data[key];
-					if(time != null && time.Length >= 4)
+					string date = apeTag.Data[key];
+					if(date != null && date.Length >= 4)
 					{
-						if(!Int16.TryParse(time.Substring(0, 4), out fi.Year))
-							Int16.TryParse(time.Substring(time.Length - 4, 4), out fi.Year);
+						if(!Int16.TryParse(date.Substring(0, 4), out fi.Year))
+							Int16.TryParse(date.Substring(date.Length - 4, 4), out fi.Year);
 					}
 				}
 				if(apeTag.Data.ContainsKey("ALBUM"))

@@ -816,7 +816,8 @@ namespace PureAudioPlayer.Console
                     lock (_lock)
                     {
                         _filesAdd = command == Pipe.eCommand.Add;
-                        _filesTask?.Dispose();
+                        if (_filesTask?.IsCompleted == true)
+                            _filesTask.Dispose();
                         if (command == Pipe.eCommand.Play)
                             _shuffle = false;
                         _filesTask = Task.Run(() => ScanFiles.Get(argument.Split(';'), _shuffle));

@@ -73,7 +73,7 @@ namespace PureAudioPlayer.Console
                 })
                     .OrderBy(p => Path.GetDirectoryName(p.path))
                     .ThenBy(p => p.match.Success ? p.match.Groups["letter"].Value : String.Empty)
-                    .ThenBy(p => p.match.Success ? Convert.ToInt32(p.match.Groups["number"].Value) : int.MaxValue)
+                    .ThenBy(p => p.match.Success ? Convert.ToDouble(p.match.Groups["number"].Value) : double.MaxValue)
                     .ThenBy(p => p.match.Success ? p.filename.Substring(p.match.Length) : p.filename)
                     .ThenBy(p => p.ext)
                     .ThenBy(p => p.path)

@@ -145,7 +145,7 @@ namespace PureAudioPlayer
                                                                 tagId3V1?.Convert(out _fileInfo, out _trackInfo, out trackCount);
 
                                                                 _trackCount =  trackCount;
-                                                                dataPosition += 128;
+                                                                dataPosition += tagId3V1 != null ? 128 : 0;
                                                         }
                                                 }
 
@@ -351,11 +351,11 @@ namespace PureAudioPlayer
                                         _readerStream.Position = value;
                                 }
 
-                                lock(_overflowLock)
+                                lock(_stopwatch)
                                 {
                                         if(!HasOverflow)
                                         {
-                                                lock(_stopwatch)
+                                                lock(_overflowLock)
                                                 {
                                                         if(_stopwatch.IsRunning)
                                                         {

@@ -96,7 +96,7 @@ namespace PureAudioPlayer
 
                 if (skip)
                 {
-                    if (sp == 3) sp += 5;
+                    if (sp == 3) sp = line.IndexOf("DATE", sp, StringComparison.Ordinal) + 4;
 
                     switch (line.Substring(0, sp))
                     {
@@ -104,7 +104,7 @@ namespace PureAudioPlayer
                         case "REM  DATE":
                         case "REM   DATE":
                         case "REM    DATE":
-                            short.TryParse(line.Substring(9).Trim(charsQ).Substring(0, 4), out _fileInfo.Year);
+                            short.TryParse(line.Substring(sp).Trim(charsQ).Substring(0, 4), out _fileInfo.Year);
                             break;
 
                         case "TITLE":

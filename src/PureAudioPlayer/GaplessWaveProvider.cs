@@ -117,7 +117,7 @@ namespace PureAudioPlayer
             _current?.Dispose();
             _current = null;
 
-            _next?.Wait();
+            _next?.Result?.Dispose();
             _next?.Dispose();
             _next = null;
         }

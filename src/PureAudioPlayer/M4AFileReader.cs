@@ -70,7 +70,7 @@ namespace PureAudioPlayer
                             info.Convert(out _fileInfo, out _trackInfo, out _trackCount);
                         break;
                     case "mdat":
-                        var dataLength = chunkLength == 1 ? (long)_reader.ReadUInt64R() : chunkLength;
+                        var dataLength = chunkLength + HeaderSize == 1 ? (long)_reader.ReadUInt64R() - 2 * HeaderSize : chunkLength;
                         _dataPosition = stream.Position;
                         stream.Position += dataLength;
                         break;
@@ -218,6 +218,9 @@ namespace PureAudioPlayer
                         }
                     frame += forward ? 1 : -1;
                 }
+                _frame = _frameIndex.Length;
+                _position = _length;
+                ClearOverflow();
             }
         }
 
@@ -346,7 +349,11 @@ namespace PureAudioPlayer
                     var buf = reader.ReadBytes((int)boxLength);
                     if (dataFormat == "esds" && boxLength > 0)
                     {
-                        var format = GetCodecName(buf[0]);
+                        var index = 1; // ES descriptor: tag, size, ES_ID, flags, then the decoder config descriptor's tag, size, object type
+                        while ((buf[index++] & 0x80) != 0) { }
+                        index += 3;
+                        while ((buf[++index] & 0x80) != 0) { }
+                        var format = GetCodecName(buf[index + 1]);
                         if (format != null)
                             _sourceInfo["format"] = format;
                     }

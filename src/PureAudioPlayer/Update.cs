@@ -70,7 +70,7 @@ namespace PureAudioPlayer
                     {
                         Version = versionData.version,
                         Date = date,
-                        Text = versionData.text[lang]
+                        Text = versionData.text.ContainsKey(lang) ? versionData.text[lang] : string.Empty
                     };
                 }
             }

@@ -14,7 +14,7 @@ namespace PureAudioPlayer.Base
         public BitReader(Stream stream, int count)
         {
             _bytes = new Byte[count];
-            stream.Read(_bytes, 0, count);
+            stream.ReadExactly(_bytes, 0, count);
         }
 
         public Int64 Length { get { return _bytes.Length * 8; } }
@@ -31,7 +31,8 @@ namespace PureAudioPlayer.Base
                     value = Length;
 
                 _position = (int)(value / 8);
-                _current = _bytes[_position++];
+                _current = _position < _bytes.Length ? _bytes[_position] : (byte)0;
+                _position++;
                 _bits = (byte)(8 - value % 8);
             }
         }

@@ -51,7 +51,10 @@ namespace PureAudioPlayer.Base
 
         protected Int32 WriteFromOverflow(Byte[] output, Int32 offset, Int32 count)
         {
-            return WriteWithOverflow(_overflow, _overflowOffset, output, offset, count, true);
+            lock (_overflowLock)
+            {
+                return WriteWithOverflow(_overflow, _overflowOffset, output, offset, count, true);
+            }
         }
 
         protected Int32 WriteWithOverflow(Byte[] source, Byte[] output, Int32 offset, Int32 count)

@@ -186,7 +186,7 @@ namespace PureAudioPlayer.Dsd
 				if (value < 0)
 					value = 0;
 				value += _waveFormat.BlockAlign - 1;
-				if (value > _length)
+				if (value >= _length)
 				{
 					_position = _length;
 					if (_dst)

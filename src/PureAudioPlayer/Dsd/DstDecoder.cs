@@ -166,7 +166,10 @@ namespace PureAudioPlayer.Dsd {
         private bool ReadSegmentData() {
             var reuseSegData = _reader.ReadBool();
 
-            ReadTableSegmentData(Consts.MaxCountFSegment, Consts.MinFSegmentLength, ref _fSeg, ref _fSameSegAllCh);
+            if (!ReadTableSegmentData(Consts.MaxCountFSegment, Consts.MinFSegmentLength, ref _fSeg, ref _fSameSegAllCh)) {
+                return false;
+            }
+
             if (reuseSegData) {
                 return CopySegmentData();
             }
@@ -306,12 +309,16 @@ namespace PureAudioPlayer.Dsd {
         private bool ReadMappingData() {
             var reuseMapData = _reader.ReadBool();
 
-            ReadTableMappingData(_fSeg, ref _nrOfFilters, ref _fSameMapAllCh);
+            if (!ReadTableMappingData(_fSeg, ref _nrOfFilters, ref _fSameMapAllCh)) {
+                return false;
+            }
 
             if (reuseMapData) {
-                CopyMappingData();
-            } else {
-                ReadTableMappingData(_pSeg, ref _nrOfPtables, ref _pSameMapAllCh);
+                if (!CopyMappingData()) {
+                    return false;
+                }
+            } else if (!ReadTableMappingData(_pSeg, ref _nrOfPtables, ref _pSameMapAllCh)) {
+                return false;
             }
 
             HalfProb = new byte[_channels];

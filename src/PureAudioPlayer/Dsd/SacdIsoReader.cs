@@ -418,10 +418,10 @@ namespace PureAudioPlayer.Dsd
                             i += forward ? 1 : -1;
                         }
                     }
-                    else if (_position > 0)
+                    else
                     {
-                        long totalBlocks = (_stream.Position - _dataStartPosition) / _blockSize;
-                        block = value * totalBlocks / _position;
+                        long totalBlocks = ((_position > 0 ? _stream.Position : _dataEndPosition) - _dataStartPosition) / _blockSize;
+                        block = value * totalBlocks / (_position > 0 ? _position : _length);
                         _position = value;
                     }
                 }
@@ -668,7 +668,7 @@ namespace PureAudioPlayer.Dsd
 
         public override Int32 Read(byte[] buffer, Int32 offset, Int32 count)
         {
-            if (_stream == null || ((_stream.Position >= _dataEndPosition) && (!HasOverflow)))
+            if (_stream == null || ((_stream.Position >= _dataEndPosition) && (!HasOverflow) && _frames.Count == 0 && _frame.Length == 0))
                 return 0;
 
             Int32 read = WriteFromOverflow(buffer, offset, count);

@@ -28,7 +28,7 @@ namespace PureAudioPlayer.Tag
 				case 3: // UTF-8 encoding
 					return Encoding.UTF8.GetString(Raw.Skip(1).ToArray()).Replace("\0", String.Empty);
 				case 1: // UTF-16 encoding with BOM
-					return Encoding.Unicode.GetString(Raw.Skip(3).ToArray()).Replace("\0", String.Empty);
+					return (Raw.Length > 1 && Raw[1] == 0xFE ? Encoding.BigEndianUnicode : Encoding.Unicode).GetString(Raw.Skip(3).ToArray()).Replace("\0", String.Empty);
 				case 2: // UTF-16BE encoding without BOM
 					return Encoding.BigEndianUnicode.GetString(Raw.Skip(1).ToArray()).Replace("\0", String.Empty);
 				case 0: // Latin1
